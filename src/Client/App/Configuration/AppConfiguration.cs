@@ -1,0 +1,28 @@
+using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims.Implementations;
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.FIDO2;
+
+namespace Shared.Client.App.Configuration
+{
+    /// <summary>
+    /// Bundles the platform services. Settings and secure storage are required, and every other
+    /// member defaults to a null or default implementation that a platform may replace.
+    /// </summary>
+    public class AppConfiguration
+    {
+        public readonly ISettingsManager SettingsManager;
+        public readonly ISecureStorage SecureStorage;
+        public ISystemInformationProvider SystemInformationProvider = new NullSystemInformationProvider();
+        public IOnDemandClaimProvider DemandClaimProvider = new DefaultOnDemandClaimProvider();
+        public IDeviceScriptHandler DeviceScriptHandler = new NullDeviceScriptHandler();
+        public IFIDO2Communication FIDO2Communication = new FIDO2NullCommunication();
+        public IPlatformTools PlatformTools = new NullPlatformTools();
+
+        public AppConfiguration(ISettingsManager settingsManager, ISecureStorage secureStorage)
+        {
+            SettingsManager = settingsManager;
+            SecureStorage = secureStorage;
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Utility.Thread;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
+{
+    public delegate void ControlChannelClosedDelegate(DisconnectReason reason);
+
+    public enum Connection
+    {
+        Disconnected,
+        Connected
+    }
+
+    /// <summary>
+    /// Kinds of message on the control channel. Unknown covers any other kind.
+    /// </summary>
+    public enum ControlChannelType
+    {
+        DisplayMessage,
+        Otp,
+        OtpWithError,
+        OtpWithSeed,
+        Reason,
+        RenewPassword,
+        Renewal,
+        Revocation,
+        SessionRemoved,
+        Unknown
+    }
+
+    public enum DisconnectReason
+    {
+        General,
+        ApiIncompatible,
+        InternalServerError
+    }
+
+    public delegate void DisplayMessageDelegate(RemedyDisplayMessage remedyDisplayMessage);
+}
