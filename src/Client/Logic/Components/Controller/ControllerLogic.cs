@@ -213,7 +213,7 @@ namespace Shared.Client.Logic.Components.Controller
             if (ShouldInitialize())
             {
                 Log.Info("Initializing controller client.");
-                _controllerApi.ReinitializeFetcher(controllerUrl);
+                _controllerApi.ReinitializeFetcher(controllerUrl, _controllerApi.CoreApi.ApiVersion);
             }
             else
             {

@@ -24,6 +24,7 @@ using Shared.Http;
 using Shared.Http.Exceptions;
 using Shared.Openssl.Exceptions;
 using Shared.Utility;
+using Json = Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Controller
 {

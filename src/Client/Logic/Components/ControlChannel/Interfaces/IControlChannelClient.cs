@@ -1,4 +1,7 @@
+using System;
 using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.ControlChannel;
+using Shared.Client.Tokens;
 using Shared.Utility.Thread;
 
 namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
@@ -36,4 +39,11 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
     }
 
     public delegate void DisplayMessageDelegate(RemedyDisplayMessage remedyDisplayMessage);
+
+    public interface IControlChannelClient : IDisposable
+    {
+        Connection Connection { get; }
+        IControlChannelRequestHandler<bool> BeginLogin(ClaimsToken claimsToken, UntrustedClaimsToken untrustedClaimsToken, EntitlementToken entitlementToken);
+        IControlChannelRequestHandler<bool> BeginUpdateTokens(ClaimsToken claimsToken, UntrustedClaimsToken untrustedClaimsToken, EntitlementToken entitlementToken);
+    }
 }

@@ -180,11 +180,12 @@ namespace Shared.Client.Logic.Components.Login.Handler
 			Log.Info($"Setting controller URL to '{newUrl}'.");
 			// Without pasted or stored settings the built-in configuration is used.
 			var url = new Controller.Types.ControllerUrl(newUrl, _spa ?? SpaConfig.BuiltIn());
+			string newCertificate;
 			try
 			{
 				// On failure nothing has been persisted yet, so the previous address and settings
 				// stay in place.
-				_controllerLoginApi.SetNewController(url, out var newCertificate);
+				_controllerLoginApi.SetNewController(url, out newCertificate);
 			}
 			catch (ErrorMessageException e)
 			{

@@ -1,0 +1,6 @@
+namespace Shared.Client.DeviceClaims.Interfaces
+{
+    public class Os
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Types
+{
+    public class SessionNotFoundException : Exception
+    {
+    }
+}

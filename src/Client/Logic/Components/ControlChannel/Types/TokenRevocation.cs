@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Types
+{
+    public class TokenRevocation
+    {
+    }
+}

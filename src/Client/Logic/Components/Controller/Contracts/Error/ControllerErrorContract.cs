@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts.Error
+{
+    [DataContract]
+    public class ControllerErrorContract
+    {
+        [DataMember(Name = "message")]
+        public string Message { get; set; }
+    }
+}

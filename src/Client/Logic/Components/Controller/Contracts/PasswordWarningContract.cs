@@ -1,0 +1,13 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts
+{
+    [DataContract]
+    public class PasswordWarningContract
+    {
+        [DataMember(Name = "message")]
+        public string Message { get; set; }
+        [DataMember(Name = "expires")]
+        public string Expires { get; set; }
+    }
+}

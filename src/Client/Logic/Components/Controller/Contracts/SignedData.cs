@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts
+{
+    [DataContract]
+    public class SignedData
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.Login.Handler
+{
+    public enum CertificateInfoType
+    {
+        FingerprintSha256,
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.Remedy.Interfaces
+{
+    public interface IRemedyActionHandler
+    {
+    }
+}

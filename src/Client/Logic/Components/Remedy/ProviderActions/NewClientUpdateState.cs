@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.Remedy.ProviderActions
+{
+    public enum NewClientUpdateState
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.Remedy.Types.Otp
+{
+    public interface IOtpSeed
+    {
+    }
+}

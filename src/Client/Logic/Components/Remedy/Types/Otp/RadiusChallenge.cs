@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.Remedy.Types.Otp
+{
+    public class RadiusChallenge : IOtpSeed
+    {
+        public string State { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+using Shared.Client.App;
+
+namespace Shared.Client.Logic.Components.Ui.Interfaces
+{
+    public delegate void SettingsUpdatedDelegate(AppSettings settings);
+}

@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.Logic.Provider.Contracts
+{
+    [DataContract]
+    public class RingfenceContract
+    {
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+        [DataMember(Name = "action")]
+        public string Action { get; set; }
+        [DataMember(Name = "direction")]
+        public string Direction { get; set; }
+        [DataMember(Name = "protocol")]
+        public string Protocol { get; set; }
+        [DataMember(Name = "hosts")]
+        public List<string> Hosts { get; set; }
+        [DataMember(Name = "ports")]
+        public List<string> Ports { get; set; }
+    }
+}

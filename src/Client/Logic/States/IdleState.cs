@@ -1,0 +1,21 @@
+using System;
+using Shared.Base.Types;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.Logic
+{
+    internal class IdleState : InternalState
+    {
+        public IdleState(BusinessLogic businessLogic) : base(businessLogic, ConnectionStatus.Idle)
+        {
+        }
+        protected override bool IsValidTransition(IInternalState newState)
+        {
+            throw new NotImplementedException();
+        }
+        public override void Process(Time currentTime)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.Resources
+{
+    public class AuthenticationDisplayMessages
+    {
+        public string AuthenticationFailed { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Service.AppConnection.Contracts
+{
+    [DataContract]
+    public class LiveAppStatusContract
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Service.AppConnection.Contracts
+{
+    [DataContract]
+    public class LiveEnterPasswordCertificateActionContract : LiveRemedyActionContract
+    {
+        public LiveEnterPasswordCertificateActionContract(string message, bool showSuccessfulCheck)
+        {
+        }
+        public override string Type => "enterPasswordCertificateAction";
+    }
+}

@@ -1,0 +1,21 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Service.AppConnection.Contracts
+{
+    [DataContract]
+    public abstract class LiveRemedyActionContract : LiveActionContract
+    {
+        protected LiveRemedyActionContract()
+        {
+        }
+        protected LiveRemedyActionContract(string message)
+        {
+        }
+        [DataMember(Name = "message")]
+        public string Message { get; set; }
+        [DataMember(Name = "changed")]
+        public bool Changed { get; set; }
+        [DataMember(Name = "processing")]
+        public bool Processing { get; set; }
+    }
+}

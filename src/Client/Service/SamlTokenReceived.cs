@@ -1,0 +1,4 @@
+namespace Shared.Client.Service
+{
+    public delegate void SamlTokenReceived(SamlTokenContract token);
+}

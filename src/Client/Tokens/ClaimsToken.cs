@@ -1,0 +1,7 @@
+namespace Shared.Client.Tokens
+{
+    public class ClaimsToken
+    {
+        public ClaimsTokenInfo Info { get; set; }
+    }
+}

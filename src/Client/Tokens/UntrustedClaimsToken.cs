@@ -1,0 +1,6 @@
+namespace Shared.Client.Tokens
+{
+    public class UntrustedClaimsToken
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Communication.JsonRpc.Interfaces
+{
+    public interface IJsonRpcService
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Shared.Communication.SimpleSync
+{
+    public class AllowOnlyOnMainConnectionAttribute : Attribute
+    {
+        public AllowOnlyOnMainConnectionAttribute(bool allowOnlyOnMainConnection)
+        {
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.FIDO2
+{
+    public interface IFIDO2Communication
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Http.Exceptions
+{
+    public class HttpLicenseException : HttpException
+    {
+    }
+}

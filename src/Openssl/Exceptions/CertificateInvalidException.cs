@@ -1,0 +1,8 @@
+using System;
+
+namespace Shared.Openssl.Exceptions
+{
+    public class CertificateInvalidException : Exception
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Openssl
+{
+    public enum SslErrorCode
+    {
+        NO_ERROR,
+    }
+}

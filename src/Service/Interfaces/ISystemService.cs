@@ -1,0 +1,8 @@
+namespace Shared.Service.Interfaces
+{
+    public interface ISystemService
+    {
+        void Stopping();
+        void StartService(bool blocking = false);
+    }
+}

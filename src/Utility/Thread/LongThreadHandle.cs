@@ -1,0 +1,17 @@
+namespace Shared.Utility.Thread
+{
+    public class LongThreadHandle
+    {
+        private readonly System.Threading.Thread _thread;
+
+        public LongThreadHandle(System.Threading.Thread thread)
+        {
+            _thread = thread;
+        }
+
+        public void Wait()
+        {
+            _thread.Join();
+        }
+    }
+}
