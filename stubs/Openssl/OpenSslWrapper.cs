@@ -116,7 +116,7 @@ namespace Shared.Openssl
             }
 
             var packed = new MemoryStream();
-            using (var zlib = new ZLibStream(packed, CompressionLevel.Optimal))
+            using (var zlib = new ZLibStream(packed, CompressionLevel.Optimal, true))
             {
                 zlib.Write(source, 0, sourceLength);
             }
