@@ -1,7 +1,15 @@
 namespace Shared.Client.Resources
 {
+    /// <summary>
+    /// Texts a sign-in method shows for its own failures.
+    /// </summary>
     public class AuthenticationDisplayMessages
     {
-        public string AuthenticationFailed { get; set; }
+        public AuthenticationDisplayMessages(string authenticationFailed)
+        {
+            AuthenticationFailed = authenticationFailed;
+        }
+
+        public string AuthenticationFailed { get; }
     }
 }

@@ -3,5 +3,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
     public enum CertificateInfoType
     {
         FingerprintSha256,
+        Subject,
+        Issuer,
+        ValidFrom,
+        ValidTo
     }
 }

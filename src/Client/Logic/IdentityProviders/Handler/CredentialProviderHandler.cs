@@ -1,0 +1,18 @@
+using Shared.Client.Logic.Components.Remedy.Types;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.Logic.IdentityProviders.Handler
+{
+    public class CredentialProviderHandler : ProviderHandler
+    {
+        public CredentialProviderHandler(CredentialProvider provider) : base(provider)
+        {
+        }
+
+        public override IRemedyAction CreateEnterPasswordAction(string message, RemedyProperties remedyProperties)
+        {
+            return new EnterPasswordCredentialsAction(message, remedyProperties);
+        }
+    }
+}
