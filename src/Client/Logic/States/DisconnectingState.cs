@@ -1,21 +1,25 @@
-using System;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.Logic
 {
+    /// <summary>
+    /// Signs out: tunnels closed, tokens dropped; sign-in follows.
+    /// </summary>
     internal class DisconnectingState : InternalState
     {
         public DisconnectingState(BusinessLogic businessLogic) : base(businessLogic, ConnectionStatus.Disconnecting)
         {
         }
+
         protected override bool IsValidTransition(IInternalState newState)
         {
-            throw new NotImplementedException();
+            return newState is LoggingInState;
         }
+
         public override void Process(Time currentTime)
         {
-            throw new NotImplementedException();
+            BusinessLogic.ProcessDisconnecting();
         }
     }
 }
