@@ -5,7 +5,7 @@ namespace Shared.Client.Service
     [DataContract]
     public class SamlTokenContract
     {
-        [DataMember(Name = "sAMLResponse")]
+        [DataMember(Name = "SAMLResponse")]
         public string SAMLResponse { get; set; }
     }
 }

@@ -1,10 +1,8 @@
-using System;
-
 namespace Shared.Service.Exceptions
 {
-    public class OnboardingProviderNotSupportedException : Exception
+    public class OnboardingProviderNotSupportedException : ProviderNotSupportedException
     {
-        public OnboardingProviderNotSupportedException(string message)
+        public OnboardingProviderNotSupportedException(string message) : base(message)
         {
         }
     }

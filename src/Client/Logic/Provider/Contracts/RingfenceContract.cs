@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.Logic.Provider.Contracts
 {

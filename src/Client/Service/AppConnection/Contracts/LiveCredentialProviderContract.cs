@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.Serialization;
 
 namespace Shared.Client.Service.AppConnection.Contracts
@@ -6,7 +5,7 @@ namespace Shared.Client.Service.AppConnection.Contracts
     [DataContract]
     public class LiveCredentialProviderContract : LiveLoginContract
     {
-        public override string Type => "credentialProvider";
+        public override string Type => "credentials";
         [DataMember(Name = "username")]
         public string Username { get; set; }
         [DataMember(Name = "password")]

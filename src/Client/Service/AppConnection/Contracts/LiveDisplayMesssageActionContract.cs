@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.Serialization;
 
 namespace Shared.Client.Service.AppConnection.Contracts
@@ -6,9 +5,9 @@ namespace Shared.Client.Service.AppConnection.Contracts
     [DataContract]
     public class LiveDisplayMesssageActionContract : LiveRemedyActionContract
     {
-        public LiveDisplayMesssageActionContract(string message)
+        public LiveDisplayMesssageActionContract(string message) : base(message)
         {
         }
-        public override string Type => "displayMesssageAction";
+        public override string Type => "displayMessage";
     }
 }

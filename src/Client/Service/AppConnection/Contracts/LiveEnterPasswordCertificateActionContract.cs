@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.Serialization;
 
 namespace Shared.Client.Service.AppConnection.Contracts
@@ -6,9 +5,10 @@ namespace Shared.Client.Service.AppConnection.Contracts
     [DataContract]
     public class LiveEnterPasswordCertificateActionContract : LiveRemedyActionContract
     {
-        public LiveEnterPasswordCertificateActionContract(string message, bool showSuccessfulCheck)
+        public LiveEnterPasswordCertificateActionContract(string message, bool showSuccessfulCheck) : base(message)
         {
+            ShowSuccessfulCheck = showSuccessfulCheck;
         }
-        public override string Type => "enterPasswordCertificateAction";
+        public override string Type => "enterPasswordCertificate";
     }
 }

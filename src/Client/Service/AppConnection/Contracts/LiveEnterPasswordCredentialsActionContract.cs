@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.Serialization;
 
 namespace Shared.Client.Service.AppConnection.Contracts
@@ -6,10 +5,11 @@ namespace Shared.Client.Service.AppConnection.Contracts
     [DataContract]
     public class LiveEnterPasswordCredentialsActionContract : LiveRemedyActionContract
     {
-        public LiveEnterPasswordCredentialsActionContract(string message, bool showSuccessfulCheck)
+        public LiveEnterPasswordCredentialsActionContract(string message, bool showSuccessfulCheck) : base(message)
         {
+            ShowSuccessfulCheck = showSuccessfulCheck;
         }
-        public override string Type => "enterPasswordCredentialsAction";
+        public override string Type => "enterPasswordCredentials";
         [DataMember(Name = "password")]
         public string Password { get; set; }
     }

@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.Serialization;
 
 namespace Shared.Client.Service.AppConnection.Contracts
@@ -6,9 +5,13 @@ namespace Shared.Client.Service.AppConnection.Contracts
     [DataContract]
     public class LiveEnterPasswordSamlActionContract : LiveRemedyActionContract
     {
-        public LiveEnterPasswordSamlActionContract(string name, string message, bool showSuccessfulCheck)
+        public LiveEnterPasswordSamlActionContract(string name, string message, bool showSuccessfulCheck) : base(message)
         {
+            Name = name;
+            ShowSuccessfulCheck = showSuccessfulCheck;
         }
-        public override string Type => "enterPasswordSamlAction";
+        public override string Type => "enterPasswordSaml";
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.Serialization;
 
 namespace Shared.Client.Service.AppConnection.Contracts
@@ -6,9 +5,9 @@ namespace Shared.Client.Service.AppConnection.Contracts
     [DataContract]
     public class LiveMotdActionContract : LiveRemedyActionContract
     {
-        public LiveMotdActionContract(string message)
+        public LiveMotdActionContract(string message) : base(message)
         {
         }
-        public override string Type => "motdAction";
+        public override string Type => "messageOfTheDay";
     }
 }

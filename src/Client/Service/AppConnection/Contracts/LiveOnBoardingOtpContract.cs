@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.Serialization;
 
 namespace Shared.Client.Service.AppConnection.Contracts
@@ -8,8 +7,20 @@ namespace Shared.Client.Service.AppConnection.Contracts
     {
         public LiveOnBoardingOtpContract(string message, string secret, string barcode, string otpAuthUrl)
         {
+            Message = message;
+            Secret = secret;
+            Barcode = barcode;
+            OtpAuthUrl = otpAuthUrl;
         }
         public override string Type => "onBoardingOtp";
+        [DataMember(Name = "message")]
+        public string Message { get; set; }
+        [DataMember(Name = "secret")]
+        public string Secret { get; set; }
+        [DataMember(Name = "barcode")]
+        public string Barcode { get; set; }
+        [DataMember(Name = "otpAuthUrl")]
+        public string OtpAuthUrl { get; set; }
         [DataMember(Name = "pinErrorMessage")]
         public string PinErrorMessage { get; set; }
         [DataMember(Name = "extraMessage")]
@@ -18,7 +29,7 @@ namespace Shared.Client.Service.AppConnection.Contracts
         public string Otp { get; set; }
         [DataMember(Name = "push")]
         public bool Push { get; set; }
-        [DataMember(Name = "fIDO2")]
+        [DataMember(Name = "fido2")]
         public bool FIDO2 { get; set; }
         [DataMember(Name = "isFIDO2RegistrationFlow")]
         public bool IsFIDO2RegistrationFlow { get; set; }

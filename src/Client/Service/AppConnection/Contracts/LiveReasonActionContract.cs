@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.Serialization;
 
 namespace Shared.Client.Service.AppConnection.Contracts
@@ -6,10 +5,11 @@ namespace Shared.Client.Service.AppConnection.Contracts
     [DataContract]
     public class LiveReasonActionContract : LiveRemedyActionContract
     {
-        public LiveReasonActionContract(string message, bool showSuccessfulCheck)
+        public LiveReasonActionContract(string message, bool showSuccessfulCheck) : base(message)
         {
+            ShowSuccessfulCheck = showSuccessfulCheck;
         }
-        public override string Type => "reasonAction";
+        public override string Type => "reason";
         [DataMember(Name = "reason")]
         public string Reason { get; set; }
     }

@@ -7,9 +7,11 @@ namespace Shared.Client.Service.AppConnection.Contracts
     {
         protected LiveRemedyActionContract()
         {
+            IsRemedyAction = true;
         }
-        protected LiveRemedyActionContract(string message)
+        protected LiveRemedyActionContract(string message) : this()
         {
+            Message = message;
         }
         [DataMember(Name = "message")]
         public string Message { get; set; }
@@ -17,5 +19,7 @@ namespace Shared.Client.Service.AppConnection.Contracts
         public bool Changed { get; set; }
         [DataMember(Name = "processing")]
         public bool Processing { get; set; }
+        [DataMember(Name = "showSuccessfulCheck")]
+        public bool ShowSuccessfulCheck { get; set; }
     }
 }

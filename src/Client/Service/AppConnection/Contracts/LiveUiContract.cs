@@ -6,6 +6,10 @@ using Shared.Client.Service.AppConnection.Contracts.Outgoing;
 
 namespace Shared.Client.Service.AppConnection.Contracts
 {
+    /// <summary>
+    /// The whole root model pushed to the UI. Tasks and Services hold objects so the UI side can
+    /// read them back without knowing the concrete contract types.
+    /// </summary>
     [DataContract]
     public class LiveUiContract
     {
@@ -29,11 +33,11 @@ namespace Shared.Client.Service.AppConnection.Contracts
         public LiveAppSettingsContract Settings { get; set; }
         [DataMember(Name = "ringfenceRules")]
         public List<RingfenceRuleContract> RingfenceRules { get; set; }
-        [DataMember(Name = "liveTunServiceContract")]
+        [DataMember(Name = "tunService")]
         public LiveTunServiceContract LiveTunServiceContract { get; set; }
         [DataMember(Name = "hasPendingVersionUpdate")]
         public bool HasPendingVersionUpdate { get; set; }
         [DataMember(Name = "tasks")]
-        public List<LiveActionContract> Tasks { get; set; }
+        public List<object> Tasks { get; set; } = new List<object>();
     }
 }

@@ -1,6 +1,17 @@
+using System.Runtime.Serialization;
+using Shared.Client.Logic.Components.ControlChannel.Interfaces;
+
 namespace Shared.Client.Logic.Components.ControlChannel.Types
 {
-    public class TokenRenewal
+    /// <summary>
+    /// Params of the gateway's "token-renewal" request.
+    /// </summary>
+    [DataContract]
+    public class TokenRenewal : IControlChannelAction
     {
+        [DataMember(Name = "tokenId")]
+        public string TokenId { get; set; }
+
+        public ControlChannelType Type => ControlChannelType.Renewal;
     }
 }
