@@ -12,10 +12,6 @@ namespace Shared.Client.Logic.Components.Ui.Actions
 {
 }
 
-namespace Shared.Communication.JsonRpc
-{
-}
-
 namespace Shared.Utility.OsInfo
 {
 }

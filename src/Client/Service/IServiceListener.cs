@@ -1,9 +1,9 @@
+using System;
+
 namespace Shared.Client.Service
 {
-    public interface IServiceListener
+    public interface IServiceListener : IDisposable
     {
-        void Dispose(bool killConnections);
-        void Dispose();
         void Start();
     }
 }

@@ -1,14 +1,10 @@
-using System;
-using Shared.Base.Stream.Interfaces;
-
 namespace Shared.Client.Service.AppConnection
 {
+    /// <summary>
+    /// Where LiveLogic pushes the whole root model to the connected UIs.
+    /// </summary>
     public interface ILiveApp
     {
-        void Dispose(bool killConnections);
-        void Dispose();
-        IDisposable StartServiceConnection(ITextMessageCommunication websocketServerConnection);
-        IDisposable StartServiceConnectionEx(LiveRpc rpc, ITextMessageCommunication websocketServerConnection);
         void Save(object data);
     }
 }

@@ -1,5 +1,8 @@
 namespace Shared.Communication.JsonRpc.Interfaces
 {
+    /// <summary>
+    /// Marks an object whose public methods JsonRpcDispatcher may call by name.
+    /// </summary>
     public interface IJsonRpcService
     {
     }
