@@ -1,13 +1,38 @@
-using System;
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Logic.Provider.Interfaces;
 
 namespace Shared.Client.Logic.Components.Controller
 {
+    /// <summary>
+    /// Makes the signed-in controller logic of each session over the one shared ControllerApi.
+    /// </summary>
     public class ControllerLogicFactory
     {
+        private readonly ISettingsManager _settingsManager;
+        private readonly ControllerApi _controllerApi;
+        private readonly ActionCenter _actionCenter;
+        private readonly ProviderHandlerFactory _providerHandlerFactory;
+        private readonly ITokenProvider _tokenProvider;
+        private readonly ICertificateProvider _certificateProvider;
+
+        public ControllerLogicFactory(ISettingsManager settingsManager, ControllerApi controllerApi, ActionCenter actionCenter,
+            ProviderHandlerFactory providerHandlerFactory, ITokenProvider tokenProvider, ICertificateProvider certificateProvider)
+        {
+            _settingsManager = settingsManager;
+            _controllerApi = controllerApi;
+            _actionCenter = actionCenter;
+            _providerHandlerFactory = providerHandlerFactory;
+            _tokenProvider = tokenProvider;
+            _certificateProvider = certificateProvider;
+        }
+
         public ControllerLogic Create(LoginData loginData)
         {
-            throw new NotImplementedException();
+            return new ControllerLogic(_settingsManager.IsService, loginData.ControllerUrl, loginData.IdentityProvider, _controllerApi,
+                loginData.DeviceInfo, _actionCenter, _providerHandlerFactory, _tokenProvider, _certificateProvider);
         }
     }
 }
