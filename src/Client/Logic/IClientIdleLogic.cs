@@ -1,5 +1,4 @@
 using Shared.Base.Types;
-using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.Logic
 {

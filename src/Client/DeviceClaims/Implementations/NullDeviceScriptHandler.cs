@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Shared.Client.DeviceClaims.Interfaces;
@@ -6,19 +5,25 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 
 namespace Shared.Client.DeviceClaims.Implementations
 {
+    /// <summary>
+    /// Runs no device scripts: nothing to download, nothing saved, every run answers null.
+    /// </summary>
     public class NullDeviceScriptHandler : IDeviceScriptHandler
     {
         public Dictionary<string, string> CheckScripts(List<DeviceScriptChecksumContract> scriptChecksums, out Dictionary<string, string> scriptsAlreadyExist)
         {
-            throw new NotImplementedException();
+            scriptsAlreadyExist = new Dictionary<string, string>();
+            return new Dictionary<string, string>();
         }
+
         public Task SaveScripts(Task<List<DeviceScriptFileContract>> downloadTask)
         {
-            throw new NotImplementedException();
+            return Task.CompletedTask;
         }
+
         public Task<string> RunDeviceScript(Task<string> scriptDownloadTask, string args, int timeout)
         {
-            throw new NotImplementedException();
+            return Task.FromResult<string>(null);
         }
     }
 }

@@ -3,7 +3,8 @@ using System.Runtime.Serialization;
 namespace Shared.Client.Service.AppConnection.Contracts
 {
     [DataContract]
-    public abstract class LiveSystemInformationContract : LiveRemedyActionContract
+    public class LiveSystemInformationContract : LiveRemedyActionContract
     {
+        public override string Type => "systemInformation";
     }
 }

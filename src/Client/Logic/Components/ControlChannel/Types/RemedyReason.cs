@@ -1,6 +1,15 @@
+using System.Runtime.Serialization;
+using Shared.Client.Logic.Components.ControlChannel.Interfaces;
+
 namespace Shared.Client.Logic.Components.ControlChannel.Types
 {
-    public class RemedyReason
+    [DataContract]
+    public class RemedyReason : IControlChannelAction
     {
+        public ControlChannelType Type => ControlChannelType.Reason;
+        [DataMember(Name = "message")]
+        public string Message { get; set; }
+        [DataMember(Name = "claimSuffix")]
+        public string ClaimSuffix { get; set; }
     }
 }

@@ -1,21 +1,25 @@
-using System;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Service.AppConnection.Contracts;
 
 namespace Shared.Client.Logic.Components.Remedy.ProviderActions
 {
+    /// <summary>
+    /// Information for the user that only needs acknowledging.
+    /// </summary>
     public class SystemInformationAction : RemedyAction<LiveSystemInformationContract>
     {
-        public SystemInformationAction(string message)
+        public SystemInformationAction(string message) : base(message)
         {
         }
+
         protected override void SubmitResponse(LiveSystemInformationContract contract)
         {
-            throw new NotImplementedException();
+            Submit();
         }
+
         protected override LiveSystemInformationContract CreateRemedyContract()
         {
-            throw new NotImplementedException();
+            return new LiveSystemInformationContract { Message = Message };
         }
     }
 }

@@ -19,6 +19,7 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
         string IdentityProviderName { get; set; }
         Uri ControllerUrl { get; set; }
         string OneTimeCaFingerprint { get; set; }
+        bool HasPendingVersionUpdate { get; set; }
         bool DeviceRingfence { get; set; }
         List<VpnService> Services { get; set; }
         List<LiveEntitlementsInfo> Entitlements { get; set; }

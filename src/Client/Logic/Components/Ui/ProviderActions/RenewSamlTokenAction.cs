@@ -1,20 +1,30 @@
-using System;
 using Shared.Client.Service.AppConnection.Contracts;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions
 {
-    public class RenewSamlTokenAction : Action<LiveRemedyActionContract>
+    /// <summary>
+    /// Asks the user to sign in to the SAML provider again; TimeLeft is the seconds until the
+    /// current session is revoked. Confirming starts the browser sign-in.
+    /// </summary>
+    public class RenewSamlTokenAction : Action<LiveRenewSamlTokenContract>
     {
+        public string ProviderName { get; }
+        public int TimeLeft { get; }
+
         public RenewSamlTokenAction(string providerName, int timeLeft)
         {
+            ProviderName = providerName;
+            TimeLeft = timeLeft;
         }
-        internal override LiveRemedyActionContract CreateContract()
+
+        internal override LiveRenewSamlTokenContract CreateContract()
         {
-            throw new NotImplementedException();
+            return new LiveRenewSamlTokenContract { Name = ProviderName, TimeLeft = TimeLeft };
         }
-        protected override void SubmitResponse(LiveRemedyActionContract contract)
+
+        protected override void SubmitResponse(LiveRenewSamlTokenContract contract)
         {
-            throw new NotImplementedException();
+            Submit();
         }
     }
 }

@@ -1,17 +1,20 @@
-using System;
 using Shared.Client.Service.AppConnection.Contracts;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions
 {
-    public class UserApprovalAction : Action<LiveRemedyActionContract>
+    /// <summary>
+    /// First-run approval; any answer counts as approval.
+    /// </summary>
+    public class UserApprovalAction : Action<LiveUserApprovalContract>
     {
-        internal override LiveRemedyActionContract CreateContract()
+        internal override LiveUserApprovalContract CreateContract()
         {
-            throw new NotImplementedException();
+            return new LiveUserApprovalContract();
         }
-        protected override void SubmitResponse(LiveRemedyActionContract contract)
+
+        protected override void SubmitResponse(LiveUserApprovalContract contract)
         {
-            throw new NotImplementedException();
+            Submit();
         }
     }
 }
