@@ -578,7 +578,7 @@ namespace Shared.Proxy
                     // remaining. For example, a 100000-byte message sent as 65529 + 34471 has its
                     // first fragment announce 34471.
                     uint fraglen = GetUInt32(packet, 6);
-                    uint remaining = (uint)(sub_len - 4 - CTRL_FRAGMENT_HDR_SIZE);
+                    uint remaining = (uint)(sub_len - CTRL_FRAGMENT_HDR_SIZE);
                     // Every later step computes 5 + total as an int. Totals above int.MaxValue - 5
                     // would overflow, so they are rejected and any partial reassembly is
                     // discarded.

@@ -1,25 +1,19 @@
-using System;
 using Shared.Openssl;
 
 namespace Shared.Vpn
 {
-    public class ProxyTunDevice
+    /// <summary>
+    /// What a VpnProxySite reports to the tunnel driver hosting it: site status, gateway JSON-RPC
+    /// for the client's control channel of that site, and dynamic routes.
+    /// </summary>
+    public abstract class ProxyTunDevice
     {
-        public void SetSiteStatus(string siteName, string gatewayId, string host, string ip, TunSiteStatus status, SslErrorCode errorCode, int protocolVersion)
-        {
-            throw new NotImplementedException();
-        }
-        public void SendTo(string siteName, string message)
-        {
-            throw new NotImplementedException();
-        }
-        public void AddSiteRoute(long proxySiteId, string route)
-        {
-            throw new NotImplementedException();
-        }
-        public void RemoveSiteRoute(long proxySiteId, string route)
-        {
-            throw new NotImplementedException();
-        }
+        public abstract void SetSiteStatus(string siteName, string gatewayId, string host, string ip, TunSiteStatus status, SslErrorCode errorCode, int protocolVersion);
+
+        public abstract void SendTo(string siteName, string message);
+
+        public abstract void AddSiteRoute(long proxySiteId, string route);
+
+        public abstract void RemoveSiteRoute(long proxySiteId, string route);
     }
 }
