@@ -1,12 +1,15 @@
 using System;
+using System.Collections.Generic;
 
 namespace Shared.Http.Header
 {
-    public class HttpHeaderDictionary
+    /// <summary>
+    /// Header names compare without regard to case.
+    /// </summary>
+    public class HttpHeaderDictionary : Dictionary<string, string>
     {
-        public void Add(string name, string value)
+        public HttpHeaderDictionary() : base(StringComparer.OrdinalIgnoreCase)
         {
-            throw new NotImplementedException();
         }
     }
 }
