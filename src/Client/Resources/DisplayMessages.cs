@@ -32,6 +32,8 @@ namespace Shared.Client.Resources
         public static string CertificateAuthenticationFailed => I18NHelper.Localize(nameof(CertificateAuthenticationFailed));
         public static string NoAuthenticationCertificate => I18NHelper.Localize(nameof(NoAuthenticationCertificate));
         public static string NoCertificateSelected => I18NHelper.Localize(nameof(NoCertificateSelected));
+        public static string SamlAuthenticationFailed => I18NHelper.Localize(nameof(SamlAuthenticationFailed));
+        public static string SamlContinueInBrowser => I18NHelper.Localize(nameof(SamlContinueInBrowser));
 
         /// <summary>
         /// A logout reason sent by the interface is a text key; an unknown or empty one gives null.

@@ -39,6 +39,8 @@ namespace Shared.Client.Resources
                 ["CertificateAuthenticationFailed"] = "The certificate was not accepted.",
                 ["NoAuthenticationCertificate"] = "No certificate for sign-in is available.",
                 ["NoCertificateSelected"] = "Please select a certificate.",
+                ["SamlAuthenticationFailed"] = "Signing in through the browser has failed.",
+                ["SamlContinueInBrowser"] = "Please continue signing in in your browser.",
                 ["Warning.SignOutAfterIdle"] = "You have been signed out after a period of inactivity."
             }
         };
