@@ -2,6 +2,7 @@ namespace Shared.Client.Tokens
 {
     public class ClaimsToken
     {
+        public string Token { get; set; }
         public ClaimsTokenInfo Info { get; set; }
     }
 }

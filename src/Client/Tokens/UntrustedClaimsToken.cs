@@ -2,5 +2,6 @@ namespace Shared.Client.Tokens
 {
     public class UntrustedClaimsToken
     {
+        public string Token { get; set; }
     }
 }

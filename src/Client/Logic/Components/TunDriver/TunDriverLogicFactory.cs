@@ -1,13 +1,22 @@
-using System;
-using Shared.Client.Logic.Provider;
+using Shared.Base.Stream.Interfaces;
+using Shared.Client.Logic.Provider.Interfaces;
 
 namespace Shared.Client.Logic.Components.TunDriver
 {
     public class TunDriverLogicFactory
     {
-        public TunDriverLogic Create(SiteStatusProvider siteStatusProvider)
+        private readonly ITextMessageCommunicationFactory _tunCommunicationFactory;
+        private readonly TimeoutSettings _timeoutSettings;
+
+        public TunDriverLogicFactory(ITextMessageCommunicationFactory tunCommunicationFactory, TimeoutSettings timeoutSettings)
         {
-            throw new NotImplementedException();
+            _tunCommunicationFactory = tunCommunicationFactory;
+            _timeoutSettings = timeoutSettings;
+        }
+
+        public TunDriverLogic Create(ISiteStatusProvider siteStatusProvider)
+        {
+            return new TunDriverLogic(siteStatusProvider, _tunCommunicationFactory, _timeoutSettings.ConnectionTimeout);
         }
     }
 }
