@@ -173,7 +173,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
         /// <summary>
         /// The gateway's JSON-RPC error codes −32001…−32006.
         /// </summary>
-        public static Exception ErrorFor(int code, string message)
+        private static Exception ErrorFor(int code, string message)
         {
             switch (code)
             {
