@@ -1,6 +1,11 @@
 namespace Shared.Client.Tokens
 {
+    /// <summary>
+    /// Written lower-case into the site config ("tls", "dtls").
+    /// </summary>
     public enum VpnProtocol
     {
+        Tls,
+        Dtls
     }
 }

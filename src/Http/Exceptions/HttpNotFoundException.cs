@@ -2,5 +2,8 @@ namespace Shared.Http.Exceptions
 {
     public class HttpNotFoundException : HttpException
     {
+        public HttpNotFoundException(string message, string body) : base(404, message, body)
+        {
+        }
     }
 }

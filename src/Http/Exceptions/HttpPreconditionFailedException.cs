@@ -2,5 +2,8 @@ namespace Shared.Http.Exceptions
 {
     public class HttpPreconditionFailedException : HttpException
     {
+        public HttpPreconditionFailedException(string message, string body) : base(412, message, body)
+        {
+        }
     }
 }

@@ -34,7 +34,7 @@ namespace Shared.Tests.Support
         /// </summary>
         public StubProcess(string name, params string[] args)
         {
-            var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
+            var configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
             var dll = name == "Host"
                 ? Path.Combine(RepositoryRoot, "src", "bin", configuration, "net10.0", "Shared.dll")
                 : Path.Combine(RepositoryRoot, "stubs", name, "bin", configuration, "net10.0", name + ".dll");

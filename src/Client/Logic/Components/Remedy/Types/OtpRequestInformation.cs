@@ -1,5 +1,8 @@
 namespace Shared.Client.Logic.Components.Remedy.Types
 {
+    /// <summary>
+    /// An OTP answer to a remedy, sent to the controller. ToString leaves out the code.
+    /// </summary>
     public class OtpRequestInformation
     {
         public RemedyProperties RemedyProperties { get; set; }
@@ -8,5 +11,11 @@ namespace Shared.Client.Logic.Components.Remedy.Types
         public string State { get; set; }
         public bool Push { get; set; }
         public bool FIDO2 { get; set; }
+        public int Timeout { get; set; }
+
+        public override string ToString()
+        {
+            return $"RemedyProperties: {RemedyProperties}, State: {State}, Push: {Push}, FIDO2: {FIDO2}, SendPassword: {SendPassword}, Timeout: {Timeout}";
+        }
     }
 }

@@ -1,6 +1,9 @@
 namespace Shared.Client.Logic.Components.Remedy.Types.Otp
 {
-    public class PushOtp : IOtpSeed
+    /// <summary>
+    /// Push approval. With SendPassword the provider's password is sent instead of a code.
+    /// </summary>
+    public class PushOtp : OtpSeedWithTimeout
     {
         public bool SendPassword { get; set; }
     }

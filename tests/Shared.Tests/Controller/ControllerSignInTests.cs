@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Tokens;
+using Shared.Openssl.Exceptions;
+using Xunit;
+
+namespace Shared.Tests.Controller
+{
+    public class ControllerSignInTests : IClassFixture<StandInController>
+    {
+        private readonly StandInController _controller;
+
+        public ControllerSignInTests(StandInController controller)
+        {
+            _controller = controller;
+        }
+
+        [Fact]
+        public void PasswordSignInLeavesClaimsEntitlementsAndVpnCertificate()
+        {
+            var client = new SignInClient();
+            Assert.Equal(File.ReadAllText(Path.Combine(_controller.Dir, "ca.pem")), client.SetController(_controller.Url));
+            var providers = client.LoginApi.GetProviders();
+            Assert.DoesNotContain(providers, p => p.Name == "hidden");
+            Assert.IsType<CredentialProvider>(client.LoginApi.FetchIdentityProviderByName("hidden"));
+            var local = Assert.IsType<CredentialProvider>(providers.Single(p => p.Default));
+
+            local.Credentials = new Credentials("alice", "wrong");
+            var error = Assert.Throws<ErrorMessageException>(() => client.Login(local));
+            Assert.Equal(SignInClient.Messages.AuthenticationFailed, error.UiError.LocalError.Message);
+            Assert.Null(client.Tokens.ClaimsToken);
+
+            local.Credentials = new Credentials("alice", "alice-pass");
+            client.Login(local);
+            Assert.Equal("alice", client.Tokens.ClaimsToken.Info.Username);
+            Assert.Equal(new[] { "Office", "Lab" }, client.Tokens.AuthorizationData.Tokens.Select(t => t.SiteInfo.Name));
+            Assert.Equal("127.0.0.1:4433", client.Tokens.GetEntitlementToken("Office").SiteInfo.Gateways[0].VpndUrl);
+            using var vpn = X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(client.Certificates.VpnCertificate), null);
+            Assert.True(vpn.HasPrivateKey);
+            Assert.Equal(new X500DistinguishedName(client.Tokens.ClaimsToken.Info.DistinguishedName).RawData, vpn.SubjectName.RawData);
+        }
+
+        [Fact]
+        public void ServerCertificateFromAnotherCaIsRefused()
+        {
+            var api = new ControllerCoreApi(10);
+            var url = new ControllerUrl(new Uri(_controller.Url));
+            Assert.Throws<CertificateInvalidException>(() => api.Initialize(url, TestData.OtherCaPem));
+            api.Initialize(url, api.GetCaCertificate(url));
+            Assert.True(api.IsInitialized);
+        }
+    }
+}
