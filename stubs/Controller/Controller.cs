@@ -450,16 +450,18 @@ namespace Stubs.Controller
         }
 
         /// <summary>
-        /// One entitlement token and UI info per site of the user. The untrusted claims the
-        /// controller asked for (on-demand claims) and reason claims show as entitlement conditions.
+        /// One entitlement token and UI info per site of the user. The device's answers to the
+        /// on-demand claims ("onDemand" in the untrusted claims) and its "reason.*" claims show as
+        /// entitlement conditions.
         /// </summary>
         private static JsonObject Authorization(JsonObject data, JsonObject claims, JsonObject body)
         {
             var user = UserOf(data, claims);
             var index = List(data["users"]).ToList().IndexOf(user) + 10;
             var asked = List(data["onDemandClaims"]).Select(claim => (string)claim["name"]).ToList();
-            var conditions = (Crypto.Decode((string)body?["untrustedClaimsToken"]) ?? new JsonObject())
-                .Where(claim => asked.Contains(claim.Key) || claim.Key.StartsWith("reason."))
+            var untrusted = Crypto.Decode((string)body?["untrustedClaimsToken"]) ?? new JsonObject();
+            var conditions = ((untrusted["onDemand"] as JsonObject) ?? new JsonObject()).Where(claim => asked.Contains(claim.Key))
+                .Concat(untrusted.Where(claim => claim.Key.StartsWith("reason.")))
                 .Select(claim => $"{claim.Key}: {claim.Value}").ToList();
             var tokens = new JsonArray();
             var infos = new JsonArray();

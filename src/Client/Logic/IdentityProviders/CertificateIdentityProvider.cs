@@ -40,7 +40,7 @@ namespace Shared.Client.Logic.IdentityProviders
 
         public override ProviderHandler CreateHandler(IActionCenterProvider actionCenterProvider, ProviderHandlerFactory providerHandlerFactory)
         {
-            throw new NotImplementedException();
+            return new CertificateProviderHandler(this);
         }
 
         public override void AddAuthentication(AuthenticationRequestContract request)

@@ -1,7 +1,7 @@
-using System;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Logic.IdentityProviders.Interfaces;
 using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.IdentityProviders
@@ -9,11 +9,17 @@ namespace Shared.Client.Logic.IdentityProviders
     /// <summary>
     /// User name and password. The password is kept after use: silent renewal needs it.
     /// </summary>
-    public class CredentialProvider : IdentityProvider
+    public class CredentialProvider : IdentityProvider, IRememberMe
     {
         public Credentials Credentials { get; set; }
+        public bool RememberMe { get; private set; }
 
         public override string Type => "Credentials";
+
+        public void SetRememberMe(bool rememberMe)
+        {
+            RememberMe = rememberMe;
+        }
 
         public override string CreateDistinguishedOnBoardingCookieKey()
         {
@@ -22,7 +28,7 @@ namespace Shared.Client.Logic.IdentityProviders
 
         public override ProviderHandler CreateHandler(IActionCenterProvider actionCenterProvider, ProviderHandlerFactory providerHandlerFactory)
         {
-            throw new NotImplementedException();
+            return new CredentialProviderHandler(this);
         }
 
         public override void AddAuthentication(AuthenticationRequestContract request)

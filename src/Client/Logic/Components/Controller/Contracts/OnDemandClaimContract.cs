@@ -4,7 +4,8 @@ using System.Runtime.Serialization;
 namespace Shared.Client.Logic.Components.Controller.Contracts
 {
     /// <summary>
-    /// A device check the controller asks for, e.g. command "FileExists" with the path in Args.
+    /// A device check the controller asks for: the claim Name, the Command (a member name of
+    /// IOnDemandClaimProvider, e.g. "fileExists") and its Args (the path or process name).
     /// </summary>
     [DataContract]
     public class OnDemandClaimContract
@@ -18,7 +19,7 @@ namespace Shared.Client.Logic.Components.Controller.Contracts
 
         public override string ToString()
         {
-            return $"{Name}={Command}({string.Join(", ", Args ?? new List<string>())})";
+            return $"{Name}: {Command}({string.Join(", ", Args ?? new List<string>())})";
         }
     }
 }
