@@ -107,17 +107,7 @@ namespace Stubs.Controller
             });
             app.MapPost("/authorization", (HttpContext c, JsonObject body) => Authorization(Data, Claims(c), body));
             app.MapPost("/certificate/vpn", (HttpContext c, JsonObject body) =>
-            {
-                var claims = Claims(c);
-                try
-                {
-                    return new JsonObject { ["certificate"] = Crypto.IssueFromPublicKey(Ca, (string)claims["dn"], (string)body["publicKey"]) };
-                }
-                catch (Exception e) when (e is ArgumentException || e is CryptographicException)
-                {
-                    throw new Reply(400, "The public key could not be read: " + e.Message);
-                }
-            });
+                new JsonObject { ["certificate"] = Crypto.IssueFromPublicKey(Ca, (string)Claims(c)["dn"], (string)body["publicKey"]) });
             app.MapGet("/certificate/ca/next", (HttpContext c) =>
             {
                 Claims(c);
@@ -180,7 +170,8 @@ namespace Stubs.Controller
         }
 
         /// <summary>
-        /// Answers 406 for an API version other than the data file's, and writes every Reply.
+        /// Answers 406 for an API version other than the data file's; writes every Reply (other
+        /// exceptions as 500).
         /// </summary>
         private async Task Guard(HttpContext c, Func<Task> next)
         {

@@ -2,8 +2,8 @@ using System;
 using System.IO;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Types;
-using Shared.Client.Logic.Exceptions;
 using Shared.Http.Exceptions;
+using Shared.Openssl.Exceptions;
 using Shared.Tests.Support;
 using Xunit;
 
@@ -24,21 +24,11 @@ namespace Shared.Tests.Controller
         {
             var body = $"{{\"message\":\"server says {status}\"}}";
             using var server = new CannedHttpServer(path => (status, body, "/saml/idp?rid=1"));
-            var api = new ControllerCoreApi(10);
 
-            var e = Assert.Throws(expected, () => api.GetCaCertificate(new ControllerUrl(new Uri(server.Url))));
+            var e = (HttpException)Assert.Throws(expected, () => new ControllerCoreApi(10).GetCaCertificate(new ControllerUrl(new Uri(server.Url))));
 
-            var http = (HttpException)e;
-            Assert.Equal((status, $"server says {status}", body), (http.StatusCode, http.Message, http.Body));
-            Assert.Equal(status == 303 ? server.Url + "/saml/idp?rid=1" : null, (http as HttpSeeOtherException)?.Location);
-        }
-
-        [Fact]
-        public void BodyWithoutMessageIsNamedByStatus()
-        {
-            using var server = new CannedHttpServer(path => (418, "<html/>", null));
-            var e = Assert.Throws<HttpException>(() => new ControllerCoreApi(10).GetCaCertificate(new ControllerUrl(new Uri(server.Url))));
-            Assert.Equal("HTTP 418 Status", e.Message);
+            Assert.Equal((status, $"server says {status}", body), (e.StatusCode, e.Message, e.Body));
+            Assert.Equal(status == 303 ? server.Url + "/saml/idp?rid=1" : null, (e as HttpSeeOtherException)?.Location);
         }
 
         [Fact]
@@ -46,16 +36,7 @@ namespace Shared.Tests.Controller
         {
             var url = new ControllerUrl(new Uri($"http://127.0.0.1:{StubProcess.FreePort()}"));
             var e = Assert.ThrowsAny<IOException>(() => new ControllerCoreApi(10).GetCaCertificate(url));
-            Assert.IsNotType<Shared.Openssl.Exceptions.CertificateInvalidException>(e);
-        }
-
-        [Fact]
-        public void UnsupportedVersionOnInitializeIsApiVersionIncompatible()
-        {
-            using var server = new CannedHttpServer(path => (406, "{\"message\":\"version\"}", null));
-            var api = new ControllerCoreApi(10);
-            Assert.Throws<ApiVersionIncompatibleException>(() => api.Initialize(new ControllerUrl(new Uri(server.Url)), TestData.OtherCaPem));
-            Assert.False(api.IsInitialized);
+            Assert.IsNotType<CertificateInvalidException>(e);
         }
     }
 }

@@ -10,68 +10,58 @@ namespace Shared.Tests.Controller
     public class ControllerLoginApiTests
     {
         /// <summary>
-        /// A controller that signs in anybody, except that path answers status with body.
+        /// Sets a controller that signs in anybody, except that failingPath answers status with
+        /// body, and signs in with provider; returns what was thrown.
         /// </summary>
-        private static CannedHttpServer Controller(string failingPath, int status, string body)
+        private static Exception SignIn(string failingPath, int status, string body, SamlProvider provider)
         {
-            var claims = TestData.Jwt($"{{\"jti\":\"1\",\"dn\":\"CN=a\",\"username\":\"a\",\"exp\":{TestData.UnixTime(3600)}}}");
-            var site = TestData.Jwt($"{{\"site\":{{\"name\":\"Office\"}},\"exp\":{TestData.UnixTime(3600)}}}");
-            return new CannedHttpServer(path => path == failingPath ? (status, body, "https://idp/saml") : path switch
+            var claims = SignInClient.Jwt($"{{\"jti\":\"1\",\"dn\":\"CN=a\",\"exp\":{SignInClient.UnixTime(3600)}}}");
+            var site = SignInClient.Jwt("{\"site\":{\"name\":\"Office\"}}");
+            using var server = new CannedHttpServer(path => path == failingPath ? (status, body, "https://idp/saml") : path switch
             {
-                "/certificate/ca" => (200, Newtonsoft.Json.JsonConvert.SerializeObject(new { certificate = TestData.OtherCaPem }), null),
+                "/certificate/ca" => (200, Newtonsoft.Json.JsonConvert.SerializeObject(new { certificate = SignInClient.OtherCaPem }), null),
                 "/status" => (200, "{\"apiVersion\":1}", null),
                 "/authentication" => (200, $"{{\"claimsToken\":\"{claims}\"}}", null),
-                "/authorization" => (200, $"{{\"entitlementTokens\":[\"{site}\"]}}", null),
-                _ => (404, "{\"message\":\"no\"}", null)
+                _ => (200, $"{{\"entitlementTokens\":[\"{site}\"]}}", null)
             });
+            var client = new SignInClient();
+            var e = Record.Exception(() =>
+            {
+                client.SetController(server.Url);
+                client.Login(provider);
+            });
+            Assert.Null(client.Tokens.ClaimsToken);
+            return e;
         }
 
         [Theory]
-        [InlineData("/certificate/ca", 404, nameof(DisplayMessages.NotAController), false)]
-        [InlineData("/status", 406, nameof(DisplayMessages.ApiIncompatibleError), false)]
-        [InlineData("/authentication", 401, "AuthenticationFailed", true)]
-        [InlineData("/authentication", 500, nameof(DisplayMessages.InternalError), false)]
-        [InlineData("/authentication", 412, nameof(DisplayMessages.OnBoardingFailedError), false)]
-        [InlineData("/authorization", 402, nameof(DisplayMessages.LicenseError), false)]
-        [InlineData("/authorization", 200, nameof(DisplayMessages.NoEntitlementToken), false)]
-        public void FailureBecomesItsMessage(string path, int status, string message, bool local)
+        [InlineData("/certificate/ca", 404, nameof(DisplayMessages.NotAController))]
+        [InlineData("/status", 406, nameof(DisplayMessages.ApiIncompatibleError))]
+        [InlineData("/authentication", 401, null)]
+        [InlineData("/authentication", 500, nameof(DisplayMessages.InternalError))]
+        [InlineData("/authentication", 412, nameof(DisplayMessages.OnBoardingFailedError))]
+        [InlineData("/authorization", 402, nameof(DisplayMessages.LicenseError))]
+        [InlineData("/authorization", 200, nameof(DisplayMessages.NoEntitlementToken))]
+        public void FailureBecomesItsMessage(string path, int status, string message)
         {
-            using var server = Controller(path, status, "{\"message\":\"server text\",\"otpRequired\":false,\"entitlementTokens\":[]}");
-            var client = new SignInClient();
+            var e = Assert.IsType<ErrorMessageException>(SignIn(path, status, "{\"message\":\"server\",\"otpRequired\":false,\"entitlementTokens\":[]}", new SamlProvider { Token = "t" }));
 
-            var e = Assert.Throws<ErrorMessageException>(() =>
-            {
-                client.SetController(server.Url);
-                client.Login(new SamlProvider { Name = "sso", Token = "t" });
-            });
-
-            var expected = message == "AuthenticationFailed"
-                ? SignInClient.Messages.AuthenticationFailed
-                : (string)typeof(DisplayMessages).GetProperty(message).GetValue(null);
-            Assert.Equal(expected, (local ? e.UiError.LocalError : e.UiError.GlobalError).Message);
-            Assert.Null(client.Tokens.ClaimsToken);
+            var shown = message == null ? e.UiError.LocalError : e.UiError.GlobalError;
+            Assert.Equal(message == null ? SignInClient.Messages.AuthenticationFailed : (string)typeof(DisplayMessages).GetProperty(message).GetValue(null), shown.Message);
         }
 
         [Fact]
         public void OnBoardingWithSecondFactorAsksForIt()
         {
-            using var server = Controller("/authentication", 412, "{\"otpRequired\":true,\"otpMessage\":\"second factor\"}");
-            var client = new SignInClient();
-            client.SetController(server.Url);
-
-            var e = Assert.Throws<OnBoardingOtpException>(() => client.Login(new SamlProvider { Name = "sso", Token = "t" }));
+            var e = Assert.IsType<OnBoardingOtpException>(SignIn("/authentication", 412, "{\"otpRequired\":true,\"otpMessage\":\"second factor\"}", new SamlProvider { Token = "t" }));
             Assert.Equal("second factor", e.OtpMessage);
         }
 
         [Fact]
         public void RedirectIsHandedToTheProvider()
         {
-            using var server = Controller("/authentication", 303, "{\"message\":\"browser\"}");
-            var client = new SignInClient();
-            client.SetController(server.Url);
-            var provider = new SamlProvider { Name = "sso" };
-
-            Assert.Throws<HttpSeeOtherException>(() => client.Login(provider));
+            var provider = new SamlProvider();
+            Assert.IsType<HttpSeeOtherException>(SignIn("/authentication", 303, "{\"message\":\"browser\"}", provider));
             Assert.Equal("https://idp/saml", provider.RedirectUrl);
         }
     }

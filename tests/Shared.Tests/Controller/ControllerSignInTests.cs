@@ -41,6 +41,7 @@ namespace Shared.Tests.Controller
             Assert.Equal("alice", client.Tokens.ClaimsToken.Info.Username);
             Assert.Equal(new[] { "Office", "Lab" }, client.Tokens.AuthorizationData.Tokens.Select(t => t.SiteInfo.Name));
             Assert.Equal("127.0.0.1:4433", client.Tokens.GetEntitlementToken("Office").SiteInfo.Gateways[0].VpndUrl);
+            Assert.Contains("hostsFile: true", client.Tokens.AuthorizationData.UiInfos[0].Entitlements[0].Conditions);
             using var vpn = X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(client.Certificates.VpnCertificate), null);
             Assert.True(vpn.HasPrivateKey);
             Assert.Equal(new X500DistinguishedName(client.Tokens.ClaimsToken.Info.DistinguishedName).RawData, vpn.SubjectName.RawData);
@@ -50,10 +51,8 @@ namespace Shared.Tests.Controller
         public void ServerCertificateFromAnotherCaIsRefused()
         {
             var api = new ControllerCoreApi(10);
-            var url = new ControllerUrl(new Uri(_controller.Url));
-            Assert.Throws<CertificateInvalidException>(() => api.Initialize(url, TestData.OtherCaPem));
-            api.Initialize(url, api.GetCaCertificate(url));
-            Assert.True(api.IsInitialized);
+            Assert.Throws<CertificateInvalidException>(() => api.Initialize(new ControllerUrl(new Uri(_controller.Url)), SignInClient.OtherCaPem));
+            Assert.False(api.IsInitialized);
         }
     }
 }

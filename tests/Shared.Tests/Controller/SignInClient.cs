@@ -1,9 +1,13 @@
 using System;
+using System.Buffers.Text;
 using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller;
-using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.IdentityProviders;
@@ -15,21 +19,49 @@ namespace Shared.Tests.Controller
 {
     /// <summary>
     /// The controller client as the core wires it (ControllerApi, ControllerLoginApi,
-    /// CertificateProvider, TokenProvider), with storage in memory and no device claims.
+    /// CertificateProvider, TokenProvider, UntrustedClaimsHandler), with storage in memory.
     /// </summary>
     internal sealed class SignInClient
     {
-        public static readonly AuthenticationDisplayMessages Messages = new AuthenticationDisplayMessages { AuthenticationFailed = "Sign-in failed." };
+        public static readonly AuthenticationDisplayMessages Messages = new AuthenticationDisplayMessages("Sign-in failed.");
+
+        /// <summary>
+        /// A CA certificate (PEM) that no stand-in uses.
+        /// </summary>
+        public static readonly string OtherCaPem = CreateCaPem();
+
+        /// <summary>
+        /// An unsigned compact JWT with the given JSON payload; the client reads payloads only.
+        /// </summary>
+        public static string Jwt(string payload)
+        {
+            return "e30." + Base64Url.EncodeToString(Encoding.UTF8.GetBytes(payload)) + ".c2ln";
+        }
+
+        public static long UnixTime(int secondsFromNow)
+        {
+            return DateTimeOffset.UtcNow.ToUnixTimeSeconds() + secondsFromNow;
+        }
+
+        private static string CreateCaPem()
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=Other CA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+            return certificate.ExportCertificatePem();
+        }
 
         public readonly TokenProvider Tokens = new TokenProvider();
         public readonly CertificateProvider Certificates;
+        public readonly UntrustedClaimsHandler DeviceClaims = new UntrustedClaimsHandler(new NullSystemInformationProvider(), new DefaultOnDemandClaimProvider(), new NullDeviceScriptHandler());
         public readonly ControllerLoginApi LoginApi;
 
         public SignInClient()
         {
             var storage = new MemoryStorage();
             Certificates = new CertificateProvider(storage, Tokens);
-            LoginApi = new ControllerLoginApi(new ControllerApi(storage, Certificates, Tokens, new NoDeviceClaims(), 10), Certificates, storage, Tokens);
+            LoginApi = new ControllerLoginApi(new ControllerApi(storage, Certificates, Tokens, DeviceClaims, 10), Certificates, storage, Tokens);
         }
 
         public string SetController(string url)
@@ -43,26 +75,28 @@ namespace Shared.Tests.Controller
             LoginApi.Login(new LoginData(new DeviceInfo { DeviceId = "test-device" }) { IdentityProvider = provider }, Messages);
         }
 
+        /// <summary>
+        /// Secure storage in a dictionary; credentials and authentication certificates are not kept.
+        /// </summary>
         private sealed class MemoryStorage : ISecureStorage
         {
             private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
-            private Credentials _credentials;
 
-            private string Get(string key) => _values.TryGetValue(key, out var value) ? value : null;
+            private string Get(string key) => _values.GetValueOrDefault(key);
             public bool Available() => true;
-            public void StoreCredentials(Credentials credentials) => _credentials = credentials;
-            public Credentials FetchCredentials() => _credentials;
-            public void RemoveCredentials() => _credentials = null;
+            public void StoreCredentials(Credentials credentials) { }
+            public Credentials FetchCredentials() => null;
+            public void RemoveCredentials() { }
             public List<SecureCertificate> FetchAuthenticationCertificates() => new List<SecureCertificate>();
             public void StoreOnBoardingCookie(string key, string value) => _values["cookie:" + key] = value;
             public string FetchOnBoardingCookie(string key) => Get("cookie:" + key);
-            public void StoreCaCertificate(string hostname, string certificate) => _values["ca:" + hostname] = certificate;
-            public string FetchCaCertificate(string hostname) => Get("ca:" + hostname);
-            public void RemoveCaCertificate(string hostname) => _values.Remove("ca:" + hostname);
+            public void StoreCaCertificate(string host, string certificate) => _values["ca:" + host] = certificate;
+            public string FetchCaCertificate(string host) => Get("ca:" + host);
+            public void RemoveCaCertificate(string host) => _values.Remove("ca:" + host);
             public bool VerifyCertificate(string certificate) => _values.ContainsValue(certificate);
-            public void StoreNextCaCertificate(string hostname, string certificate) => _values["next:" + hostname] = certificate;
-            public string FetchNextCaCertificate(string hostname) => Get("next:" + hostname);
-            public void MigrateNextCaCertificate(string hostname, string previousPrefix, string nextPrefix) => _values.Remove("next:" + hostname);
+            public void StoreNextCaCertificate(string host, string certificate) => _values["next:" + host] = certificate;
+            public string FetchNextCaCertificate(string host) => Get("next:" + host);
+            public void MigrateNextCaCertificate(string host, string previousPrefix, string nextPrefix) => _values.Remove("next:" + host);
             public void StoreClientCertificate(string name, string pkcs12) => _values["client:" + name] = pkcs12;
             public string FetchClientCertificate(string name) => Get("client:" + name);
             public void RemoveClientCertificate(string name) => _values.Remove("client:" + name);
@@ -70,16 +104,6 @@ namespace Shared.Tests.Controller
             public void StoreSpaConfig(string config) => _values["spa"] = config;
             public void ClearSpaConfig() => _values.Remove("spa");
             public void Wipe() => _values.Clear();
-        }
-
-        private sealed class NoDeviceClaims : IUntrustedClaimsHandler
-        {
-            public UntrustedClaimsToken UntrustedClaimsToken => null;
-            public event Action<UntrustedClaimsToken> OnUntrustedClaimsTokenUpdated;
-            public void AddReasonClaim(string claimSuffix, string value) { }
-            public void RunDeviceClaimsUpdate(List<OnDemandClaimContract> onDemandClaims, List<DeviceScriptChecksumContract> checksums, Func<IEnumerable<string>, List<DeviceScriptFileContract>> download) { }
-            public void StartScheduledDeviceClaimUpdate() { }
-            public void CleanUp() { }
         }
     }
 }

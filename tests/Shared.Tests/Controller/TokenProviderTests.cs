@@ -6,9 +6,14 @@ namespace Shared.Tests.Controller
 {
     public class TokenProviderTests
     {
-        private static ClaimsToken Claims(int lifetime, int left)
+        private static string Payload(int lifetime, int left)
         {
-            return new ClaimsToken(TestData.Jwt($"{{\"jti\":\"c1\",\"iat\":{TestData.UnixTime(left - lifetime)},\"exp\":{TestData.UnixTime(left)}}}"));
+            return $"\"jti\":\"c1\",\"iat\":{SignInClient.UnixTime(left - lifetime)},\"exp\":{SignInClient.UnixTime(left)}";
+        }
+
+        private static AuthorizationData Office(string times = "\"x\":0")
+        {
+            return new AuthorizationData { Tokens = new List<EntitlementToken> { new EntitlementToken(SignInClient.Jwt($"{{\"site\":{{\"name\":\"Office\"}},{times}}}")) } };
         }
 
         [Theory]
@@ -19,26 +24,23 @@ namespace Shared.Tests.Controller
         [InlineData(3600, -1, TokenValidity.Expired)]
         public void ValidityFollowsExpiry(int lifetime, int left, TokenValidity expected)
         {
-            var entitlement = new EntitlementToken(TestData.Jwt($"{{\"site\":{{\"name\":\"Office\"}},\"iat\":{TestData.UnixTime(left - lifetime)},\"exp\":{TestData.UnixTime(left)}}}"));
             var provider = new TokenProvider
             {
-                ClaimsToken = Claims(lifetime, left),
-                AuthorizationData = new AuthorizationData { Tokens = new List<EntitlementToken> { entitlement } }
+                ClaimsToken = new ClaimsToken(SignInClient.Jwt($"{{{Payload(lifetime, left)}}}")),
+                AuthorizationData = Office(Payload(lifetime, left))
             };
-            Assert.Equal(expected, provider.ClaimsTokenValidity);
-            Assert.Equal(expected, provider.EntitlementTokensValidity);
+            Assert.Equal((expected, expected), (provider.ClaimsTokenValidity, provider.EntitlementTokensValidity));
         }
 
         [Fact]
         public void SettingATokenResetsItsValidityAndRaisesItsEvent()
         {
             var provider = new TokenProvider();
-            var claims = new List<ClaimsToken>();
-            var authorizations = new List<AuthorizationData>();
-            provider.OnClaimsTokenUpdated += claims.Add;
-            provider.OnEntitlementTokensUpdated += authorizations.Add;
-            var token = Claims(3600, 3000);
-            var data = new AuthorizationData { Tokens = new List<EntitlementToken> { new EntitlementToken(TestData.Jwt("{\"site\":{\"name\":\"Office\"}}")) } };
+            var events = new List<object>();
+            provider.OnClaimsTokenUpdated += events.Add;
+            provider.OnEntitlementTokensUpdated += events.Add;
+            var token = new ClaimsToken(SignInClient.Jwt($"{{{Payload(3600, 3000)}}}"));
+            var data = Office();
 
             provider.ClaimsToken = token;
             provider.AuthorizationData = data;
@@ -53,10 +55,8 @@ namespace Shared.Tests.Controller
             Assert.Null(provider.GetEntitlementToken("Lab"));
             Assert.InRange(provider.GetRevocationTime("c1"), 2990, 3000);
             Assert.Equal(0, provider.GetRevocationTime("other"));
-
             provider.CleanUp();
-            Assert.Equal(new[] { token, token, null }, claims);
-            Assert.Equal(new[] { data, data, null }, authorizations);
+            Assert.Equal(new object[] { token, data, token, data, null, null }, events);
         }
     }
 }

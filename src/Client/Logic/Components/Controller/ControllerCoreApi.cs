@@ -98,13 +98,23 @@ namespace Shared.Client.Logic.Components.Controller
             _cookies = new CookieContainer();
         }
 
+        /// <summary>
+        /// The listed providers; a 406 throws ApiVersionIncompatibleException.
+        /// </summary>
         public List<IdentityProvider> RetrieveProviderNames(ControllerUrl controllerUrl, string caCertificate)
         {
             if (_client == null || _url != controllerUrl.Url || _caCertificate != caCertificate)
             {
                 Connect(controllerUrl, caCertificate);
             }
-            return Providers(Send(HttpMethod.Get, "identity-providers"));
+            try
+            {
+                return Providers(Send(HttpMethod.Get, "identity-providers"));
+            }
+            catch (HttpNotAcceptableException e)
+            {
+                throw new ApiVersionIncompatibleException(e.Message, e);
+            }
         }
 
         /// <summary>
