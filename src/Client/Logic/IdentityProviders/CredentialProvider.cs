@@ -21,6 +21,14 @@ namespace Shared.Client.Logic.IdentityProviders
             RememberMe = rememberMe;
         }
 
+        public override void CopySettings(IdentityProvider other)
+        {
+            if (other is CredentialProvider provider && provider != this && provider.Name == Name)
+            {
+                RememberMe = provider.RememberMe;
+            }
+        }
+
         public override string CreateDistinguishedOnBoardingCookieKey()
         {
             return Credentials?.Username == null ? null : $"{Name}-{Credentials.Username}".ToLowerInvariant();
