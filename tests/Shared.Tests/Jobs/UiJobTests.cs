@@ -74,6 +74,53 @@ namespace Shared.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void UrlConfigIsAppliedAndAMismatchedFingerprintRefused()
+        {
+            using var core = new CoreProcess();
+            using var ui = new UiSession(core.Port);
+            ui.Call("ready");
+            ui.Answer(ui.WaitForTask("userApproval"), new { });
+            var address = ui.WaitForTask("controllerUrl");
+            ui.Answer(address, new { inputtedControllerUrl = _controller.Url + "/" + UrlConfig(new string('A', 64), "local") });
+            Assert.NotNull((string)ui.WaitForTask("controllerUrl", t => (string)t["controllerUrlErrorMessage"] != null)["controllerUrlErrorMessage"]);
+
+            ui.Call("setEncodedMimeUrl", new[] { _controller.Url + "/" + UrlConfig(Fingerprint(), "hidden") });
+            var credentials = ui.WaitForTask("credentials");
+            Assert.Equal("Service accounts", (string)credentials["identityProviderName"]);
+            Assert.DoesNotContain(ui.Model["tasks"], t => (string)t["type"] == "trustCertificate");
+        }
+
+        [Fact]
+        public void RejectedCertificateReturnsToTheAddressAndAClientCertificateSignsIn()
+        {
+            using var core = new CoreProcess();
+            Directory.CreateDirectory(Path.Combine(core.Data, "certificates"));
+            File.Copy(Path.Combine(_controller.Dir, "user.p12"), Path.Combine(core.Data, "certificates", "alice.p12"));
+            using var ui = new UiSession(core.Port);
+            ui.Call("ready");
+            ui.Answer(ui.WaitForTask("userApproval"), new { });
+            var address = ui.WaitForTask("controllerUrl");
+            ui.Answer(address, new { inputtedControllerUrl = _controller.Url });
+            ui.Answer(ui.WaitForTask("trustCertificate"), new { trusted = false });
+            ui.Answer(ui.WaitForTask("controllerUrl"), new { inputtedControllerUrl = _controller.Url });
+            ui.Answer(ui.WaitForTask("trustCertificate"), new { trusted = true });
+            ui.Answer(ui.WaitForTask("identityProvider"), new { selectedProvider = "cert" });
+
+            var certificate = ui.WaitForTask("certificate");
+            Assert.Equal(new[] { "alice" }, certificate["certificates"].Values<string>());
+            ui.Answer(certificate, new { selectedCertificateIndex = 5 });
+            ui.WaitForTask("certificate", t => (bool)t["hasError"]);
+            ui.Answer(certificate, new { selectedCertificateIndex = 0 });
+            ui.WaitFor(m => (string)m["status"] == "connecting");
+        }
+
+        private static string UrlConfig(string fingerprint, string provider)
+        {
+            var json = new JObject { ["caFingerprint"] = fingerprint, ["identityProvider"] = provider }.ToString();
+            return System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
+
         private string Fingerprint()
         {
             return Client.Logic.Components.Login.Handler.TrustCertificateLoginHandler.RetrieveCertificateInfo(
