@@ -115,6 +115,43 @@ namespace Shared.Tests.Jobs
             ui.WaitFor(m => (string)m["status"] == "connecting");
         }
 
+        [Fact]
+        public void UiCallsReachTasksSettingsAndTheProcess()
+        {
+            using var core = new CoreProcess();
+            using var ui = new UiSession(core.Port);
+            ui.Call("ready");
+            ui.Answer(ui.WaitForTask("userApproval"), new { });
+            ui.Answer(ui.WaitForTask("controllerUrl"), new { inputtedControllerUrl = _controller.Url });
+            ui.Answer(ui.WaitForTask("trustCertificate"), new { trusted = true });
+            ui.Call("cancelTask", new[] { (string)ui.WaitForTask("identityProvider")["id"] });
+            ui.Answer(ui.WaitForTask("controllerUrl"), new { inputtedControllerUrl = _controller.Url });
+            ui.Answer(ui.WaitForTask("identityProvider"), new { selectedProvider = "local" });
+            ui.Answer(ui.WaitForTask("credentials"), new { username = "alice", password = "alice-pass", rememberMe = true });
+            ui.WaitFor(m => (string)m["status"] == "connecting");
+
+            ui.Call("disconnectSession");
+            ui.WaitForTask("credentials");
+            Assert.Contains("alice-pass", File.ReadAllText(Path.Combine(core.Data, "secure.json")));
+
+            ui.Call("setAutoStart", new[] { true });
+            Assert.True((bool)JObject.Parse(File.ReadAllText(Path.Combine(core.Data, "settings.json")))["AutoStart"]);
+            ui.Call("setLogLevel", new[] { "warn" });
+            ui.Call("setLocale", new[] { "de-DE" });
+            ui.Call("setLogLevel", new[] { "debug" });
+            ui.Call("getStatus");
+            core.Process.WaitForLine("received getStatus");
+            Assert.DoesNotContain(core.Process.Output, line => line.Contains("Setting locale to de-DE"));
+
+            ui.Call("wipeData");
+            Assert.False(File.Exists(Path.Combine(core.Data, "secure.json")));
+            Assert.False(File.Exists(Path.Combine(core.Data, "settings.json")));
+
+            ui.Send("kamikaze");
+            Assert.True(core.Process.Process.WaitForExit(10000));
+            Assert.DoesNotContain(core.Process.Output, line => line.Contains("Stopped."));
+        }
+
         private static string UrlConfig(string fingerprint, string provider)
         {
             var json = new JObject { ["caFingerprint"] = fingerprint, ["identityProvider"] = provider }.ToString();

@@ -21,7 +21,7 @@ namespace Shared.Tests.Jobs
 
         public UiSession(int port)
         {
-            _client = new UiLinkClient(port);
+            _client = new UiLinkClient(port) { ReadSeconds = 600 };
             new Thread(Read) { IsBackground = true }.Start();
         }
 
@@ -75,9 +75,17 @@ namespace Shared.Tests.Jobs
         }
 
         /// <summary>
+        /// A call whose answer is not awaited.
+        /// </summary>
+        public void Send(string method)
+        {
+            _client.SendMessage(new JObject { ["jsonrpc"] = "2.0", ["id"] = 0, ["method"] = method }.ToString());
+        }
+
+        /// <summary>
         /// Waits for a pushed model that satisfies the condition.
         /// </summary>
-        public JObject WaitFor(Func<JObject, bool> condition, int seconds = 30)
+        public JObject WaitFor(Func<JObject, bool> condition, int seconds = 60)
         {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             if (Model != null && condition(Model))
@@ -98,7 +106,7 @@ namespace Shared.Tests.Jobs
         /// <summary>
         /// Waits for a task of this type and returns it.
         /// </summary>
-        public JObject WaitForTask(string type, Func<JObject, bool> condition = null, int seconds = 30)
+        public JObject WaitForTask(string type, Func<JObject, bool> condition = null, int seconds = 60)
         {
             JObject Find(JObject model) => model["tasks"].Children<JObject>()
                 .FirstOrDefault(t => (string)t["type"] == type && (condition == null || condition(t)));

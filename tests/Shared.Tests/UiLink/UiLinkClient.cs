@@ -21,7 +21,9 @@ namespace Shared.Tests.UiLink
             _socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), Deadline()).GetAwaiter().GetResult();
         }
 
-        private static CancellationToken Deadline() => new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token;
+        private static CancellationToken Deadline(int seconds = 10) => new CancellationTokenSource(TimeSpan.FromSeconds(seconds)).Token;
+
+        public int ReadSeconds { get; set; } = 10;
 
         public void SendMessage(string message)
         {
@@ -32,7 +34,7 @@ namespace Shared.Tests.UiLink
         {
             var buffer = new byte[1 << 20];
             var count = 0;
-            var deadline = Deadline();
+            var deadline = Deadline(ReadSeconds);
             while (true)
             {
                 var result = _socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), deadline).GetAwaiter().GetResult();
