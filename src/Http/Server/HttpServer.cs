@@ -51,7 +51,7 @@ namespace Shared.Http.Server
                 }
                 catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
                 {
-                    Log.Debug($"HTTP server {_listener.LocalEndpoint} has stopped.");
+                    Log.Debug("HTTP server has stopped.");
                     return;
                 }
 

@@ -146,15 +146,23 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
         }
 
         /// <summary>
-        /// Virtual so the browser launch can be replaced.
+        /// Virtual so the browser launch can be replaced. Without a browser on the machine (no
+        /// xdg-open) the user opens the logged URL and the listener keeps waiting.
         /// </summary>
         protected virtual void OpenBrowserAndNavigate(string url)
         {
-            Process.Start(new ProcessStartInfo
+            try
             {
-                FileName = url,
-                UseShellExecute = true
-            });
+                Process.Start(new ProcessStartInfo
+                {
+                    FileName = url,
+                    UseShellExecute = true
+                });
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                Log.Warn($"No browser could be started. Open {url} to continue.");
+            }
         }
 
         public override IRemedyAction CreateEnterPasswordAction(string message, RemedyProperties remedyProperties)
