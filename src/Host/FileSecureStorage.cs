@@ -22,7 +22,6 @@ namespace Shared.Host
             public string SpaConfig;
         }
 
-        private readonly object _lock = new object();
         private readonly JsonFile<Values> _file;
         private readonly string _certificateFolder;
 
@@ -32,23 +31,6 @@ namespace Shared.Host
             _certificateFolder = Path.Combine(dataFolder, "certificates");
         }
 
-        private T Get<T>(System.Func<Values, T> get)
-        {
-            lock (_lock)
-            {
-                return get(_file.Value);
-            }
-        }
-
-        private void Set(System.Action<Values> set)
-        {
-            lock (_lock)
-            {
-                set(_file.Value);
-                _file.Save();
-            }
-        }
-
         private static string Find(Dictionary<string, string> values, string key)
         {
             return key != null && values.TryGetValue(key, out var value) ? value : null;
@@ -56,11 +38,11 @@ namespace Shared.Host
 
         public bool Available() => true;
 
-        public void StoreCredentials(Credentials credentials) => Set(v => v.Credentials = credentials);
+        public void StoreCredentials(Credentials credentials) => _file.Update(v => v.Credentials = credentials);
 
-        public Credentials FetchCredentials() => Get(v => v.Credentials);
+        public Credentials FetchCredentials() => _file.Read(v => v.Credentials);
 
-        public void RemoveCredentials() => Set(v => v.Credentials = null);
+        public void RemoveCredentials() => _file.Update(v => v.Credentials = null);
 
         public List<SecureCertificate> FetchAuthenticationCertificates()
         {
@@ -79,24 +61,24 @@ namespace Shared.Host
                 .ToList();
         }
 
-        public void StoreOnBoardingCookie(string key, string value) => Set(v => v.OnBoardingCookies[key] = value);
+        public void StoreOnBoardingCookie(string key, string value) => _file.Update(v => v.OnBoardingCookies[key] = value);
 
-        public string FetchOnBoardingCookie(string key) => Get(v => Find(v.OnBoardingCookies, key));
+        public string FetchOnBoardingCookie(string key) => _file.Read(v => Find(v.OnBoardingCookies, key));
 
-        public void StoreCaCertificate(string hostname, string base64EncodedCaCertificate) => Set(v => v.CaCertificates[hostname] = base64EncodedCaCertificate);
+        public void StoreCaCertificate(string hostname, string base64EncodedCaCertificate) => _file.Update(v => v.CaCertificates[hostname] = base64EncodedCaCertificate);
 
-        public string FetchCaCertificate(string hostname) => Get(v => Find(v.CaCertificates, hostname));
+        public string FetchCaCertificate(string hostname) => _file.Read(v => Find(v.CaCertificates, hostname));
 
-        public void RemoveCaCertificate(string hostname) => Set(v => v.CaCertificates.Remove(hostname));
+        public void RemoveCaCertificate(string hostname) => _file.Update(v => v.CaCertificates.Remove(hostname));
 
         /// <summary>
         /// True when the certificate is one of the stored CA certificates.
         /// </summary>
-        public bool VerifyCertificate(string base64EncodedCertificate) => Get(v => v.CaCertificates.ContainsValue(base64EncodedCertificate));
+        public bool VerifyCertificate(string base64EncodedCertificate) => _file.Read(v => v.CaCertificates.ContainsValue(base64EncodedCertificate));
 
-        public void StoreNextCaCertificate(string hostname, string base64EncodedCaCertificate) => Set(v => v.NextCaCertificates[hostname] = base64EncodedCaCertificate);
+        public void StoreNextCaCertificate(string hostname, string base64EncodedCaCertificate) => _file.Update(v => v.NextCaCertificates[hostname] = base64EncodedCaCertificate);
 
-        public string FetchNextCaCertificate(string hostname) => Get(v => Find(v.NextCaCertificates, hostname));
+        public string FetchNextCaCertificate(string hostname) => _file.Read(v => Find(v.NextCaCertificates, hostname));
 
         /// <summary>
         /// The next CA becomes the host's CA, and on-boarding cookies kept under the old CA's
@@ -104,7 +86,7 @@ namespace Shared.Host
         /// </summary>
         public void MigrateNextCaCertificate(string hostname, string previousOnBoardingPrefix, string nextOnBoardingPrefix)
         {
-            Set(v =>
+            _file.Update(v =>
             {
                 foreach (var key in v.OnBoardingCookies.Keys.Where(k => k.StartsWith(previousOnBoardingPrefix)).ToList())
                 {
@@ -119,24 +101,21 @@ namespace Shared.Host
             });
         }
 
-        public void StoreClientCertificate(string distinguishedName, string base64EncodedPkcs12) => Set(v => v.ClientCertificates[distinguishedName] = base64EncodedPkcs12);
+        public void StoreClientCertificate(string distinguishedName, string base64EncodedPkcs12) => _file.Update(v => v.ClientCertificates[distinguishedName] = base64EncodedPkcs12);
 
-        public string FetchClientCertificate(string distinguishedName) => Get(v => Find(v.ClientCertificates, distinguishedName));
+        public string FetchClientCertificate(string distinguishedName) => _file.Read(v => Find(v.ClientCertificates, distinguishedName));
 
-        public void RemoveClientCertificate(string distinguishedName) => Set(v => v.ClientCertificates.Remove(distinguishedName));
+        public void RemoveClientCertificate(string distinguishedName) => _file.Update(v => v.ClientCertificates.Remove(distinguishedName));
 
-        public string GetSpaConfig() => Get(v => v.SpaConfig);
+        public string GetSpaConfig() => _file.Read(v => v.SpaConfig);
 
-        public void StoreSpaConfig(string urlConfigString) => Set(v => v.SpaConfig = urlConfigString);
+        public void StoreSpaConfig(string urlConfigString) => _file.Update(v => v.SpaConfig = urlConfigString);
 
-        public void ClearSpaConfig() => Set(v => v.SpaConfig = null);
+        public void ClearSpaConfig() => _file.Update(v => v.SpaConfig = null);
 
         public void Wipe()
         {
-            lock (_lock)
-            {
-                _file.Wipe();
-            }
+            _file.Wipe();
         }
     }
 }

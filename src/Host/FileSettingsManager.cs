@@ -25,7 +25,6 @@ namespace Shared.Host
             public string ManagedAppConfig;
         }
 
-        private readonly object _lock = new object();
         private readonly JsonFile<Values> _file;
         private readonly string _dataFolder;
 
@@ -35,44 +34,27 @@ namespace Shared.Host
             _file = new JsonFile<Values>(Path.Combine(dataFolder, "settings.json"));
         }
 
-        private T Get<T>(Func<Values, T> get)
-        {
-            lock (_lock)
-            {
-                return get(_file.Value);
-            }
-        }
-
-        private void Set(Action<Values> set)
-        {
-            lock (_lock)
-            {
-                set(_file.Value);
-                _file.Save();
-            }
-        }
-
         public bool IsService { get; set; }
 
-        public TimeoutSettings TimeoutSettings => Get(v => v.TimeoutSettings);
+        public TimeoutSettings TimeoutSettings => _file.Read(v => v.TimeoutSettings);
 
         public Uri ControllerUrl
         {
-            get => Get(v => v.ControllerUrl);
-            set => Set(v => v.ControllerUrl = value);
+            get => _file.Read(v => v.ControllerUrl);
+            set => _file.Update(v => v.ControllerUrl = value);
         }
 
-        public string PreferredProvider => Get(v => v.PreferredProvider);
+        public string PreferredProvider => _file.Read(v => v.PreferredProvider);
 
-        public bool DefaultRememberMe => Get(v => v.DefaultRememberMe);
+        public bool DefaultRememberMe => _file.Read(v => v.DefaultRememberMe);
 
         public byte[] SelectedProvider
         {
-            get => Get(v => v.SelectedProvider);
-            set => Set(v => v.SelectedProvider = value);
+            get => _file.Read(v => v.SelectedProvider);
+            set => _file.Update(v => v.SelectedProvider = value);
         }
 
-        public string PreferredAuthenticationCertificateName => Get(v => v.PreferredAuthenticationCertificateName);
+        public string PreferredAuthenticationCertificateName => _file.Read(v => v.PreferredAuthenticationCertificateName);
 
         public string ScriptsPath => Path.Combine(_dataFolder, "scripts");
 
@@ -80,32 +62,32 @@ namespace Shared.Host
 
         public bool AutoStart
         {
-            get => Get(v => v.AutoStart);
-            set => Set(v => v.AutoStart = value);
+            get => _file.Read(v => v.AutoStart);
+            set => _file.Update(v => v.AutoStart = value);
         }
 
         public bool HasPendingVersionUpdate
         {
-            get => Get(v => v.HasPendingVersionUpdate);
-            set => Set(v => v.HasPendingVersionUpdate = value);
+            get => _file.Read(v => v.HasPendingVersionUpdate);
+            set => _file.Update(v => v.HasPendingVersionUpdate = value);
         }
 
         public bool ShowUpdateSuccess
         {
-            get => Get(v => v.ShowUpdateSuccess);
-            set => Set(v => v.ShowUpdateSuccess = value);
+            get => _file.Read(v => v.ShowUpdateSuccess);
+            set => _file.Update(v => v.ShowUpdateSuccess = value);
         }
 
         public bool HasUserApproval
         {
-            get => Get(v => v.HasUserApproval);
-            set => Set(v => v.HasUserApproval = value);
+            get => _file.Read(v => v.HasUserApproval);
+            set => _file.Update(v => v.HasUserApproval = value);
         }
 
         public string ManagedAppConfig
         {
-            get => Get(v => v.ManagedAppConfig);
-            set => Set(v => v.ManagedAppConfig = value);
+            get => _file.Read(v => v.ManagedAppConfig);
+            set => _file.Update(v => v.ManagedAppConfig = value);
         }
 
         /// <summary>
@@ -113,10 +95,7 @@ namespace Shared.Host
         /// </summary>
         public void Wipe()
         {
-            lock (_lock)
-            {
-                _file.Wipe();
-            }
+            _file.Wipe();
         }
     }
 }

@@ -4,23 +4,52 @@ using Newtonsoft.Json;
 namespace Shared.Host
 {
     /// <summary>
-    /// A value kept as one JSON file, read at start and written whole on every change.
+    /// A value kept as one JSON file, read at start and written whole on every change. Reads and
+    /// changes are serialised.
     /// </summary>
     public class JsonFile<T> where T : new()
     {
+        private readonly object _lock = new object();
         private readonly string _path;
         private readonly bool _private;
+        private T _value;
 
         public JsonFile(string path, bool isPrivate = false)
         {
             _path = path;
             _private = isPrivate;
-            Value = File.Exists(path) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(path)) ?? new T() : new T();
+            Reload();
         }
 
-        public T Value { get; private set; }
+        /// <summary>
+        /// Reads the file again, so an edited file applies.
+        /// </summary>
+        public void Reload()
+        {
+            lock (_lock)
+            {
+                _value = File.Exists(_path) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(_path)) ?? new T() : new T();
+            }
+        }
 
-        public void Save()
+        public TResult Read<TResult>(System.Func<T, TResult> read)
+        {
+            lock (_lock)
+            {
+                return read(_value);
+            }
+        }
+
+        public void Update(System.Action<T> update)
+        {
+            lock (_lock)
+            {
+                update(_value);
+                Save();
+            }
+        }
+
+        private void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
             if (_private && !File.Exists(_path))
@@ -33,13 +62,16 @@ namespace Shared.Host
                     File.SetUnixFileMode(_path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
                 }
             }
-            File.WriteAllText(_path, JsonConvert.SerializeObject(Value, Formatting.Indented));
+            File.WriteAllText(_path, JsonConvert.SerializeObject(_value, Formatting.Indented));
         }
 
         public void Wipe()
         {
-            Value = new T();
-            File.Delete(_path);
+            lock (_lock)
+            {
+                _value = new T();
+                File.Delete(_path);
+            }
         }
     }
 }

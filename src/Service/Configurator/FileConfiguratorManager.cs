@@ -21,64 +21,41 @@ namespace Shared.Service.Configurator
             public string AuthenticationCertificateName;
         }
 
-        private readonly object _lock = new object();
         private readonly string _dataFolder;
         private readonly ISecureStorage _secureStorage;
-        private JsonFile<Values> _file;
+        private readonly JsonFile<Values> _file;
 
         public FileConfiguratorManager(string dataFolder, ISecureStorage secureStorage)
         {
             _dataFolder = dataFolder;
             _secureStorage = secureStorage;
-            ReloadConfiguration();
+            _file = new JsonFile<Values>(Path.Combine(dataFolder, "configurator.json"));
         }
-
-        private string FilePath => Path.Combine(_dataFolder, "configurator.json");
 
         /// <summary>
         /// Re-reads the file, so an edited file applies.
         /// </summary>
         public void ReloadConfiguration()
         {
-            lock (_lock)
-            {
-                _file = new JsonFile<Values>(FilePath);
-            }
-        }
-
-        private string Get(Func<Values, string> get)
-        {
-            lock (_lock)
-            {
-                return get(_file.Value);
-            }
-        }
-
-        private void Set(Action<Values> set)
-        {
-            lock (_lock)
-            {
-                set(_file.Value);
-                _file.Save();
-            }
+            _file.Reload();
         }
 
         public string ServiceProvider
         {
-            get => Get(v => v.Provider);
-            set => Set(v => v.Provider = value);
+            get => _file.Read(v => v.Provider);
+            set => _file.Update(v => v.Provider = value);
         }
 
         public string ServiceControllerUrl
         {
-            get => Get(v => v.ControllerUrl);
-            set => Set(v => v.ControllerUrl = value);
+            get => _file.Read(v => v.ControllerUrl);
+            set => _file.Update(v => v.ControllerUrl = value);
         }
 
         public string ServiceAuthenticationCertificateName
         {
-            get => Get(v => v.AuthenticationCertificateName);
-            set => Set(v => v.AuthenticationCertificateName = value);
+            get => _file.Read(v => v.AuthenticationCertificateName);
+            set => _file.Update(v => v.AuthenticationCertificateName = value);
         }
 
         public void RemoveControllerUrl()
