@@ -422,6 +422,7 @@ namespace Stubs.Controller
                     ["firstName"] = (string)user["firstName"],
                     ["lastName"] = (string)user["lastName"],
                     ["provider"] = providerName,
+                    ["providerId"] = Id(provider),
                     ["deviceId"] = deviceId
                 }),
                 ["onBoardingCookie"] = withCookie

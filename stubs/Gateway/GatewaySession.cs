@@ -18,8 +18,9 @@ namespace Stubs.Gateway
     /// One tunnel connection. login / update-tokens are checked from the token payloads (compact
     /// JWTs, signature not checked) and answered {"status":"TunnelUp"} or an error -32001..-32006.
     /// A claim remedy (otp, password, reason) is asked after each accepted login or update-tokens
-    /// until the claims or untrusted claims token holds a claim named like --claim; only then READY,
-    /// a PING (then every 10 s; PONG checked) and ROUTES. "echo" answers its params back.
+    /// until the claims or untrusted claims token holds the claim "remedy.--claim" (the controller
+    /// adds otp.* and password.*, the client reason.*); only then READY, a PING (then every 10 s;
+    /// PONG checked) and ROUTES. "echo" answers its params back.
     /// </summary>
     internal sealed class GatewaySession
     {
@@ -189,7 +190,7 @@ namespace Stubs.Gateway
         private void LetIn(JObject claims, JObject untrusted)
         {
             var claimRemedy = Program.Remedy == "otp" || Program.Remedy == "password" || Program.Remedy == "reason";
-            if (claimRemedy && !new[] { claims, untrusted }.Any(t => t != null && t.Descendants().OfType<JProperty>().Any(p => p.Name == Program.Claim)))
+            if (claimRemedy && !new[] { claims, untrusted }.Any(t => t != null && t.Descendants().OfType<JProperty>().Any(p => p.Name == Program.Remedy + "." + Program.Claim)))
             {
                 var properties = new JObject { ["claimSuffix"] = Program.Claim, ["providerId"] = claims["providerId"], ["providerName"] = claims["provider"] };
                 var (method, parameters) = Program.Remedy switch

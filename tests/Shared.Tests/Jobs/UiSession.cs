@@ -21,7 +21,8 @@ namespace Shared.Tests.Jobs
 
         public UiSession(int port)
         {
-            _client = new UiLinkClient(port);
+            // Pushes may pause for long (the core makes an RSA key after sign-in).
+            _client = new UiLinkClient(port, 3600);
             new Thread(Read) { IsBackground = true }.Start();
         }
 

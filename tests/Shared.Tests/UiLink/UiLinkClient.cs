@@ -15,13 +15,18 @@ namespace Shared.Tests.UiLink
     public sealed class UiLinkClient : ITextMessageCommunication
     {
         private readonly ClientWebSocket _socket = new ClientWebSocket();
+        private readonly int _readSeconds;
 
-        public UiLinkClient(int port)
+        /// <summary>
+        /// readSeconds: how long ReadMessage waits; a read that times out aborts the socket.
+        /// </summary>
+        public UiLinkClient(int port, int readSeconds = 10)
         {
+            _readSeconds = readSeconds;
             _socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), Deadline()).GetAwaiter().GetResult();
         }
 
-        private static CancellationToken Deadline() => new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token;
+        private static CancellationToken Deadline(int seconds = 10) => new CancellationTokenSource(TimeSpan.FromSeconds(seconds)).Token;
 
         public void SendMessage(string message)
         {
@@ -32,7 +37,7 @@ namespace Shared.Tests.UiLink
         {
             var buffer = new byte[1 << 20];
             var count = 0;
-            var deadline = Deadline();
+            var deadline = Deadline(_readSeconds);
             while (true)
             {
                 var result = _socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), deadline).GetAwaiter().GetResult();

@@ -198,8 +198,12 @@ namespace Shared.Client.Logic.Components.Remedy
             }
             _actionCenter.RequestNewInput(action);
             prompt.Posted = true;
-            // A push needs no typed answer: the check (waiting for the push) starts right away.
-            prompt.Answered = (action as OtpAction)?.Push ?? false;
+            // A push needs no typed answer: the check (waiting for the push) starts right away. An
+            // answer the UI gave as soon as the prompt was posted is kept.
+            if ((action as OtpAction)?.Push == true)
+            {
+                prompt.Answered = true;
+            }
         }
 
         private IAction Build(Prompt prompt)
