@@ -17,7 +17,8 @@ namespace Shared.Host
     /// Starts the core: `app` (default) serves a UI over a websocket on --port, `service` is
     /// configured from outside over line JSON-RPC on --port, `headless` signs in from the stored
     /// configuration alone. Options: --data DIR (settings and secure storage), --tun HOST:PORT
-    /// (the tunnel driver), --log LEVEL. SIGINT and SIGTERM end it cleanly.
+    /// (the tunnel driver), --log LEVEL. SIGINT and SIGTERM end it cleanly. The device idle time
+    /// (seconds) is read from the file "idle-seconds" in the data folder, 0 without it.
     /// </summary>
     public static class Program
     {
@@ -41,9 +42,10 @@ namespace Shared.Host
             Directory.CreateDirectory(data);
             var settings = new FileSettingsManager(data) { IsService = mode != "app" };
             var storage = new FileSecureStorage(data);
+            var idle = Path.Combine(data, "idle-seconds");
             var configuration = new AppConfiguration(settings, storage)
             {
-                SystemInformationProvider = new NullSystemInformationProvider(data)
+                SystemInformationProvider = new NullSystemInformationProvider(data, File.Exists(idle) ? int.Parse(File.ReadAllText(idle)) : 0)
             };
             var logicFactory = new LogicFactory(configuration, new TunCommunicationFactory(tun));
             var actionCenter = logicFactory.ActionCenter;

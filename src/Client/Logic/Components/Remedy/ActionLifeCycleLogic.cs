@@ -53,6 +53,7 @@ namespace Shared.Client.Logic.Components.Remedy
         private readonly IdentityProvider _identityProvider;
         private readonly List<Prompt> _prompts = new List<Prompt>();
         private readonly HashSet<string> _messagesOfTheDay = new HashSet<string>();
+        private readonly HashSet<string> _passwordWarnings = new HashSet<string>();
 
         public ActionLifeCycleLogic(IActionCenterProvider actionCenter, IRemedyActionHandler remedyActionHandler,
             IUntrustedClaimsHandler untrustedClaimsHandler, ProviderHandlerFactory providerHandlerFactory, IdentityProvider identityProvider)
@@ -65,7 +66,8 @@ namespace Shared.Client.Logic.Components.Remedy
         }
 
         /// <summary>
-        /// A message of the day is shown once per text for this session.
+        /// A message of the day or password warning is shown once per text for this session (the
+        /// controller sends the warning again with every claims token).
         /// </summary>
         public void Consume(List<IConsumable> consumables)
         {
@@ -77,7 +79,7 @@ namespace Shared.Client.Logic.Components.Remedy
                     {
                         _prompts.Add(new Prompt { Action = new MessageOfTheDayAction(motd.Message) });
                     }
-                    else if (consumable is PasswordWarningConsumable warning)
+                    else if (consumable is PasswordWarningConsumable warning && _passwordWarnings.Add(warning.Message))
                     {
                         _prompts.Add(new Prompt { Action = new PasswordExpirationAction(warning.Message, warning.Expires) });
                     }
