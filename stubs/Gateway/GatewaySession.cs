@@ -1,3 +1,4 @@
+// Stand-in for a gateway: one client connection of the gateway stand-in (see Program.cs).
 using System;
 using System.IO;
 using System.IO.Compression;

@@ -1,3 +1,4 @@
+// Stand-in for the tunnel driver: its line-JSON link to the client core (see Program.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;

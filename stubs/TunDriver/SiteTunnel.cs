@@ -1,3 +1,4 @@
+// Stand-in for the tunnel driver: one site's tunnel to its gateways (see Program.cs).
 using System;
 using System.Threading;
 using Shared.Openssl;
