@@ -1,5 +1,6 @@
 // Stand-in for a gateway: one client connection of the gateway stand-in (see Program.cs).
 using System;
+using System.Buffers.Text;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -335,10 +336,9 @@ namespace Stubs.Gateway
                 return null;
             }
             var parts = token.Split('.');
-            var part = (parts.Length > 1 ? parts[1] : parts[0]).Replace('-', '+').Replace('_', '/');
             try
             {
-                return JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(part.PadRight(part.Length + (4 - part.Length % 4) % 4, '='))));
+                return JObject.Parse(Encoding.UTF8.GetString(Base64Url.DecodeFromChars(parts.Length > 1 ? parts[1] : parts[0])));
             }
             catch (Exception e) when (e is FormatException || e is JsonException)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Text;
 using System.Text;
 using Newtonsoft.Json;
 
@@ -73,9 +74,7 @@ namespace Shared.Client.Url
         {
             try
             {
-                var base64 = urlConfig.Replace('-', '+').Replace('_', '/');
-                base64 = base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=');
-                var config = JsonConvert.DeserializeObject<UrlConfig>(Encoding.UTF8.GetString(Convert.FromBase64String(base64)));
+                var config = JsonConvert.DeserializeObject<UrlConfig>(Encoding.UTF8.GetString(Base64Url.DecodeFromChars(urlConfig)));
                 if (config?.CaFingerprint != null)
                 {
                     config.CaFingerprint = config.CaFingerprint.Replace(":", "").Replace(" ", "").ToUpperInvariant();

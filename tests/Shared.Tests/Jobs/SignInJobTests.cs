@@ -94,7 +94,7 @@ namespace Shared.Tests.Jobs
         /// <summary>
         /// RFC 6238: HMAC-SHA1 over the 30-second counter, dynamic truncation, 6 digits.
         /// </summary>
-        private static string Totp(string base32)
+        internal static string Totp(string base32)
         {
             var bits = string.Concat(base32.TrimEnd('=').Select(c => Convert.ToString("ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(c), 2).PadLeft(5, '0')));
             var key = Enumerable.Range(0, bits.Length / 8).Select(i => Convert.ToByte(bits.Substring(i * 8, 8), 2)).ToArray();

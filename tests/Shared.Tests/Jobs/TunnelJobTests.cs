@@ -1,9 +1,7 @@
 using System;
-using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 using Shared.Tests.Controller;
 using Shared.Tests.Support;
@@ -117,25 +115,12 @@ namespace Shared.Tests.Jobs
             Assert.Contains(ui.Model["services"], s => (string)s["name"] == "Office" && !(bool)s["connected"]);
             ui.Answer(otp, new { pin = "000000" });
             ui.WaitForTask("otp", t => (bool)t["hasError"]);
-            ui.Answer(otp, new { pin = Totp(Secret) });
+            ui.Answer(otp, new { pin = SignInJobTests.Totp(Secret) });
             office.WaitForLine("update-tokens ok");
             office.WaitForLine("sent READY");
             ui.Answer(ui.WaitForTask("reason"), new { reason = "nightly build" });
             lab.WaitForLine("sent READY");
             ui.WaitFor(m => (string)m["status"] == "connected");
-        }
-
-        /// <summary>
-        /// RFC 6238: HMAC-SHA1 over the 30-second step, 6 digits.
-        /// </summary>
-        private static string Totp(string base32)
-        {
-            var bits = string.Concat(base32.Select(c => Convert.ToString("ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(c), 2).PadLeft(5, '0')));
-            var key = Enumerable.Range(0, bits.Length / 8).Select(i => Convert.ToByte(bits.Substring(i * 8, 8), 2)).ToArray();
-            var step = new byte[8];
-            BinaryPrimitives.WriteInt64BigEndian(step, DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
-            var hash = HMACSHA1.HashData(key, step);
-            return ((BinaryPrimitives.ReadInt32BigEndian(hash.AsSpan(hash[^1] & 15)) & 0x7fffffff) % 1000000).ToString("D6");
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Text;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -212,7 +213,7 @@ namespace Shared.Client.DeviceClaims.Implementations
 
         private static string Encode(JObject claims)
         {
-            string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            string Part(string json) => Base64Url.EncodeToString(Encoding.UTF8.GetBytes(json));
             return Part("{\"alg\":\"none\",\"typ\":\"JWT\"}") + "." + Part(claims.ToString(Formatting.None)) + ".";
         }
     }
