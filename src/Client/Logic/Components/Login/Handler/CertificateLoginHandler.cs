@@ -43,7 +43,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         protected override bool CanAutoLogin(bool allowAutoLogin)
         {
-            return allowAutoLogin && FindRemembered() != null;
+            return allowAutoLogin && FindRemembered(_secureStorage.FetchAuthenticationCertificates()) != null;
         }
 
         protected override void DefaultActionData(CertificateLoginAction action)
@@ -51,13 +51,13 @@ namespace Shared.Client.Logic.Components.Login.Handler
             action.IdentityProviderName = _provider.DisplayName;
             action.ControllerUrl = _loginData.ControllerUrl?.Url;
             action.Certificates = _secureStorage.FetchAuthenticationCertificates();
-            action.SelectedCertificate = FindRemembered();
+            action.SelectedCertificate = FindRemembered(action.Certificates);
         }
 
-        private Tokens.SecureCertificate FindRemembered()
+        private Tokens.SecureCertificate FindRemembered(System.Collections.Generic.List<Tokens.SecureCertificate> certificates)
         {
             var name = _provider.CertificateName ?? _settingsManager.PreferredAuthenticationCertificateName;
-            return name == null ? null : _secureStorage.FetchAuthenticationCertificates().Find(c => c.Name == name);
+            return name == null ? null : certificates.Find(c => c.Name == name);
         }
 
         protected override string AutoLoginText(CertificateLoginAction action)
