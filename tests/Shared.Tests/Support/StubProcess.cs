@@ -83,13 +83,27 @@ namespace Shared.Tests.Support
             throw new TimeoutException($"No line with '{text}'. Output:\n{string.Join("\n", Output)}");
         }
 
+        private static int _nextPort = 20000 + Random.Shared.Next(4000);
+
+        /// <summary>
+        /// A free port below the system's ephemeral range (where outgoing connections would take it), each handed out once.
+        /// </summary>
         public static int FreePort()
         {
-            var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            while (true)
+            {
+                var port = Interlocked.Increment(ref _nextPort);
+                try
+                {
+                    var listener = new TcpListener(System.Net.IPAddress.Loopback, port);
+                    listener.Start();
+                    listener.Stop();
+                    return port;
+                }
+                catch (SocketException)
+                {
+                }
+            }
         }
 
         public static void WaitForPort(int port, int seconds = 30)
