@@ -155,7 +155,7 @@ namespace Shared.Tests.Jobs
         private static string UrlConfig(string fingerprint, string provider)
         {
             var json = new JObject { ["caFingerprint"] = fingerprint, ["identityProvider"] = provider }.ToString();
-            return System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            return System.Buffers.Text.Base64Url.EncodeToString(System.Text.Encoding.UTF8.GetBytes(json));
         }
 
         private string Fingerprint()

@@ -45,7 +45,7 @@ namespace Shared.Tests.Login
         public void UrlConfigAndStoredSpaAreParsed()
         {
             var json = "{\"spa\":{\"name\":\"n\",\"key\":\"k\"},\"caFingerprint\":\"ab:cd 12\",\"identityProvider\":\"local\"}";
-            var encoded = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            var encoded = System.Buffers.Text.Base64Url.EncodeToString(System.Text.Encoding.UTF8.GetBytes(json));
             var config = UrlFormatter.ParseUrlConfig(encoded);
             Assert.Equal(("n", "k", "ABCD12", "local"), (config.Spa.Name, config.Spa.Key, config.CaFingerprint, config.IdentityProviderName));
             Assert.Null(UrlFormatter.ParseUrlConfig("abcd..."));

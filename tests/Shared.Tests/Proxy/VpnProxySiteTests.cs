@@ -4,11 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Shared.Openssl;
 using Shared.Proxy;
+using Shared.Tests.Controller;
 using Shared.Tests.Support;
 using Shared.Vpn;
 using Xunit;
@@ -42,7 +42,6 @@ namespace Shared.Tests.Proxy
             return (OpenSslWrapper.shim_pkcs12_create(client.ExportCertificatePem(), keys[0]), ca.ExportCertificatePem());
         }
 
-        private static string Jwt(JObject payload) => "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes(payload.ToString())).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".c2ln";
 
         private static StubProcess StartGateway(int port, string dir, params string[] more)
         {
@@ -90,8 +89,8 @@ namespace Shared.Tests.Proxy
                 ["jsonrpc"] = "2.0", ["method"] = "login", ["id"] = 1,
                 ["params"] = new JObject
                 {
-                    ["claimsToken"] = Jwt(new JObject { ["sub"] = "alice", ["exp"] = exp }),
-                    ["entitlementToken"] = Jwt(new JObject { ["exp"] = exp, ["site"] = new JObject { ["name"] = "s1" } }),
+                    ["claimsToken"] = SignInClient.Jwt(new JObject { ["sub"] = "alice", ["exp"] = exp }.ToString()),
+                    ["entitlementToken"] = SignInClient.Jwt(new JObject { ["exp"] = exp, ["site"] = new JObject { ["name"] = "s1" } }.ToString()),
                     ["version"] = 1
                 }
             };

@@ -106,9 +106,7 @@ namespace Shared.Tests.Session
 
         private static JObject Payload(UntrustedClaimsToken token)
         {
-            var part = token.Token.Split('.')[1].Replace('-', '+').Replace('_', '/');
-            part = part.PadRight(part.Length + (4 - part.Length % 4) % 4, '=');
-            return JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(part)));
+            return JObject.Parse(Encoding.UTF8.GetString(System.Buffers.Text.Base64Url.DecodeFromChars(token.Token.Split('.')[1])));
         }
     }
 }
