@@ -24,7 +24,7 @@ namespace Shared.Tests.Controller
                 "/authentication" => (200, $"{{\"claimsToken\":\"{claims}\"}}", null),
                 _ => (200, $"{{\"entitlementTokens\":[\"{site}\"]}}", null)
             });
-            var client = new SignInClient();
+            using var client = new SignInClient();
             var e = Record.Exception(() =>
             {
                 client.SetController(server.Url);

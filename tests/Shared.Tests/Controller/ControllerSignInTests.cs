@@ -24,7 +24,7 @@ namespace Shared.Tests.Controller
         [Fact]
         public void PasswordSignInLeavesClaimsEntitlementsAndVpnCertificate()
         {
-            var client = new SignInClient();
+            using var client = new SignInClient();
             Assert.Equal(File.ReadAllText(Path.Combine(_controller.Dir, "ca.pem")), client.SetController(_controller.Url));
             var providers = client.LoginApi.GetProviders();
             Assert.DoesNotContain(providers, p => p.Name == "hidden");

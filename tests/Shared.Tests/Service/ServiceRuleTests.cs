@@ -1,17 +1,15 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Shared.Base.Stream;
-using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Service.AppConnection;
 using Shared.Client.Service.AppConnection.Contracts;
-using Shared.Client.Tokens;
 using Shared.Communication.SimpleSync;
+using Shared.Host;
 using Shared.Openssl.Server;
 using Shared.Service;
 using Shared.Service.Configurator;
@@ -35,7 +33,7 @@ namespace Shared.Tests.Service
 
         public ServiceRuleTests()
         {
-            var configurator = new FileConfiguratorManager(_data, new MemoryStorage());
+            var configurator = new FileConfiguratorManager(_data, new FileSecureStorage(_data));
             _handler = new ServiceUiHandler(_actionCenter, configurator);
             _listener = new ServiceListener(new TcpServiceServerFactory(_port), new HeadlessConnectionFactory(new ConfigureParser(configurator), _handler));
             _listener.Start();
@@ -119,32 +117,6 @@ namespace Shared.Tests.Service
             Assert.True(first.Exit());
             Assert.Throws<IOException>(() => first.GetAppStatus());
             Assert.Equal("Identity provider is not supported", second.GetAppStatus().ErrorMessage);
-        }
-
-        private sealed class MemoryStorage : ISecureStorage
-        {
-            private Credentials _credentials;
-            public bool Available() => true;
-            public void StoreCredentials(Credentials credentials) => _credentials = credentials;
-            public Credentials FetchCredentials() => _credentials;
-            public void RemoveCredentials() => _credentials = null;
-            public List<SecureCertificate> FetchAuthenticationCertificates() => new List<SecureCertificate>();
-            public void StoreOnBoardingCookie(string key, string value) => throw new NotSupportedException();
-            public string FetchOnBoardingCookie(string key) => throw new NotSupportedException();
-            public void StoreCaCertificate(string hostname, string base64EncodedCaCertificate) => throw new NotSupportedException();
-            public string FetchCaCertificate(string hostname) => throw new NotSupportedException();
-            public void RemoveCaCertificate(string hostname) => throw new NotSupportedException();
-            public bool VerifyCertificate(string base64EncodedCertificate) => throw new NotSupportedException();
-            public void StoreNextCaCertificate(string hostname, string base64EncodedCaCertificate) => throw new NotSupportedException();
-            public string FetchNextCaCertificate(string hostname) => throw new NotSupportedException();
-            public void MigrateNextCaCertificate(string hostname, string previousOnBoardingPrefix, string nextOnBoardingPrefix) => throw new NotSupportedException();
-            public void StoreClientCertificate(string distinguishedName, string base64EncodedPkcs12) => throw new NotSupportedException();
-            public string FetchClientCertificate(string distinguishedName) => throw new NotSupportedException();
-            public void RemoveClientCertificate(string distinguishedName) => throw new NotSupportedException();
-            public string GetSpaConfig() => throw new NotSupportedException();
-            public void StoreSpaConfig(string urlConfigString) => throw new NotSupportedException();
-            public void ClearSpaConfig() => throw new NotSupportedException();
-            public void Wipe() => throw new NotSupportedException();
         }
     }
 }
