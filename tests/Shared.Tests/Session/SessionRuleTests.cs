@@ -1,11 +1,8 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using Shared.Client;
-using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -14,31 +11,13 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserApproval;
 using Shared.Client.Service.AppConnection.Contracts;
 using Shared.Client.Tokens;
+using Shared.Host;
 using Xunit;
 
 namespace Shared.Tests.Session
 {
     public class SessionRuleTests
     {
-        private class Settings : ISettingsManager
-        {
-            public bool IsService { get; set; }
-            public TimeoutSettings TimeoutSettings => null;
-            public Uri ControllerUrl { get; set; }
-            public string PreferredProvider => null;
-            public bool DefaultRememberMe => false;
-            public byte[] SelectedProvider { get; set; }
-            public string PreferredAuthenticationCertificateName => null;
-            public string ScriptsPath => null;
-            public string InstallerDownloadTemporaryPath => null;
-            public bool AutoStart { get; set; }
-            public bool HasPendingVersionUpdate { get; set; }
-            public bool ShowUpdateSuccess { get; set; }
-            public void Wipe() { }
-            public bool HasUserApproval { get; set; }
-            public string ManagedAppConfig { get; set; }
-        }
-
         [Fact]
         public void IdleSignOutFiresOnceWhenTheLimitIsReached()
         {
@@ -65,8 +44,9 @@ namespace Shared.Tests.Session
         [Fact]
         public void UserApprovalIsAskedUntilApproved()
         {
+            var dir = Directory.CreateTempSubdirectory().FullName;
             var actionCenter = new ActionCenter();
-            var settings = new Settings();
+            var settings = new FileSettingsManager(dir);
             var approval = new UserApprovalLogic(actionCenter, settings);
 
             approval.ShowUserApprovalIfNeeded();
@@ -77,6 +57,7 @@ namespace Shared.Tests.Session
             Assert.Empty(actionCenter.GetPendingConsumerActions());
             approval.ShowUserApprovalIfNeeded();
             Assert.Empty(actionCenter.GetPendingConsumerActions());
+            Directory.Delete(dir, true);
         }
 
         [Fact]
