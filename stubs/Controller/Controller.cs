@@ -24,6 +24,7 @@ namespace Stubs.Controller
         private readonly string _dir;
         private readonly int _port;
         private readonly ConcurrentDictionary<string, (string provider, DateTime expires)> _samlRequests = new();
+        private readonly ConcurrentDictionary<string, bool> _usedAssertions = new();
         private readonly ConcurrentDictionary<string, (string user, DateTime expires)> _radiusStates = new();
         private readonly ConcurrentDictionary<string, bool> _enrolled = new();
 
@@ -163,8 +164,9 @@ namespace Stubs.Controller
                 {
                     throw new Reply(401, "The password is not valid.");
                 }
-                ForgetSamlRequest(body);
-                return RemedyClaimsToken(data, user, claims, "password.", body);
+                var answer = RemedyClaimsToken(data, user, claims, "password.", body);
+                UseAssertion(body, (string)answer["claimsToken"]);
+                return answer;
             });
             app.MapGet("/saml/idp", (HttpContext c) => SamlPage((string)c.Request.Query["rid"]));
         }
@@ -346,21 +348,34 @@ namespace Stubs.Controller
         }
 
         /// <summary>
-        /// The assertion's payload when it is signed by this controller, not expired, for this
-        /// provider and answers an open sign-in request; else null.
+        /// The assertion's payload when it is signed by this controller, not expired, not used
+        /// before, for this provider and answers an open sign-in request; else null.
         /// </summary>
         private JsonObject Assertion(JsonObject provider, string samlResponse)
         {
             var assertion = Crypto.Verify(samlResponse);
             return (string)assertion?["typ"] == "saml" && (string)assertion["provider"] == (string)provider["name"] &&
+                   !_usedAssertions.ContainsKey((string)assertion["jti"] ?? "") &&
                    _samlRequests.TryGetValue((string)assertion["rid"] ?? "", out var request) && request.expires > DateTime.UtcNow
                 ? assertion
                 : null;
         }
 
-        private void ForgetSamlRequest(JsonObject body)
+        /// <summary>
+        /// Marks the request's assertion used, so a replay is refused, and keeps its sign-in
+        /// request open until the new claims token expires, so the IdP page answers it again for a
+        /// renewal; returns the claims token.
+        /// </summary>
+        private string UseAssertion(JsonObject body, string claimsToken)
         {
-            _samlRequests.TryRemove((string)Crypto.Decode((string)body["samlResponse"])?["rid"] ?? "", out _);
+            var assertion = Crypto.Decode((string)body["samlResponse"]);
+            var rid = (string)assertion?["rid"] ?? "";
+            if (_samlRequests.TryGetValue(rid, out var request))
+            {
+                _usedAssertions[(string)assertion["jti"] ?? ""] = true;
+                _samlRequests[rid] = (request.provider, DateTimeOffset.FromUnixTimeSeconds((long)Crypto.Decode(claimsToken)["exp"]).UtcDateTime);
+            }
+            return claimsToken;
         }
 
         /// <summary>
@@ -376,6 +391,7 @@ namespace Stubs.Controller
             var assertion = Crypto.Sign(new JsonObject
             {
                 ["typ"] = "saml",
+                ["jti"] = Guid.NewGuid().ToString(),
                 ["sub"] = (string)provider["samlUser"],
                 ["rid"] = rid,
                 ["provider"] = request.provider,
@@ -410,11 +426,10 @@ namespace Stubs.Controller
             var name = (string)user["username"];
             var providerName = (string)provider["name"];
             var deviceId = (string)body["deviceId"];
-            ForgetSamlRequest(body);
             var days = (int?)user["passwordExpiresInDays"];
             return new JsonObject
             {
-                ["claimsToken"] = ClaimsToken(data, user, new JsonObject
+                ["claimsToken"] = UseAssertion(body, ClaimsToken(data, user, new JsonObject
                 {
                     ["sub"] = name,
                     ["dn"] = $"CN={name},OU={providerName}",
@@ -424,7 +439,7 @@ namespace Stubs.Controller
                     ["provider"] = providerName,
                     ["providerId"] = Id(provider),
                     ["deviceId"] = deviceId
-                }),
+                })),
                 ["onBoardingCookie"] = withCookie
                     ? Crypto.Sign(new JsonObject { ["typ"] = "onBoarding", ["sub"] = name, ["provider"] = providerName, ["deviceId"] = deviceId, ["exp"] = Crypto.Now + 30 * 86400 })
                     : null,

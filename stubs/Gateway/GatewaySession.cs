@@ -62,6 +62,7 @@ namespace Stubs.Gateway
                 });
                 _ssl.WriteByte(ProtocolVersion);
                 Console.WriteLine($"client connected: {_ssl.RemoteCertificate.Subject}");
+                Program.Sessions[this] = true;
                 var header = new byte[4];
                 while (true)
                 {
@@ -87,6 +88,7 @@ namespace Stubs.Gateway
             }
             finally
             {
+                Program.Sessions.TryRemove(this, out _);
                 _pinger?.Dispose();
                 client.Dispose();
             }
@@ -187,6 +189,30 @@ namespace Stubs.Gateway
                 SendJson(new JObject { ["jsonrpc"] = "2.0", ["result"] = new JObject { ["status"] = "TunnelUp" }, ["id"] = id });
                 LetIn(claimsPayload, untrustedPayload);
             }
+        }
+
+        /// <summary>
+        /// A command of the stand-in's standard input, sent once the client is logged in, for its
+        /// current claims token: token-renewal, token-revocation SECONDS or session-removed REASON
+        /// (which also ends its session here).
+        /// </summary>
+        public void Command(string line)
+        {
+            var words = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            if (!_loggedIn || words.Length == 0)
+                return;
+            var tokenId = (string)Payload(_claims)?["jti"];
+            if (words[0] == "token-renewal")
+                Request(words[0], new JObject { ["tokenId"] = tokenId });
+            else if (words[0] == "token-revocation" && words.Length == 2 && int.TryParse(words[1], out var seconds))
+                Request(words[0], new JObject { ["tokenId"] = tokenId, ["secondsLeft"] = seconds });
+            else if (words[0] == "session-removed")
+            {
+                _loggedIn = false;
+                Request(words[0], new JObject { ["reason"] = words.Length == 2 ? words[1] : null });
+            }
+            else
+                Console.WriteLine($"unknown command: {line}");
         }
 
         private void LetIn(JObject claims, JObject untrusted)

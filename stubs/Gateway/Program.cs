@@ -4,8 +4,11 @@
 // Speaks the control packets [250, subtype, len_hi, len_lo, payload]; see GatewaySession.
 // Args: --port N --ca-dir DIR --site NAME [--routes CIDR,CIDR] [--zlib]
 //       [--remedy otp|reason|message|password] [--claim NAME] [--api-version N]
-// Prints "listening on 127.0.0.1:N", then one line per event.
+// Prints "listening on 127.0.0.1:N", then one line per event. Each line on standard input is a
+// command sent to every logged-in client as a gateway request: token-renewal,
+// token-revocation SECONDS, session-removed REASON (see GatewaySession.Command).
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -26,6 +29,7 @@ namespace Stubs.Gateway
         internal static int? ApiVersion;
         internal static X509Certificate2 Ca;
         internal static X509Certificate2 Certificate;
+        internal static readonly ConcurrentDictionary<GatewaySession, bool> Sessions = new();
 
         public static int Main(string[] args)
         {
@@ -50,10 +54,30 @@ namespace Stubs.Gateway
             var listener = new TcpListener(IPAddress.Loopback, int.Parse(port));
             listener.Start();
             Console.WriteLine($"listening on 127.0.0.1:{port}");
+            new Thread(ReadCommands) { IsBackground = true }.Start();
             while (true)
             {
                 var client = listener.AcceptTcpClient();
                 new Thread(() => new GatewaySession().Run(client)) { IsBackground = true }.Start();
+            }
+        }
+
+        private static void ReadCommands()
+        {
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                foreach (var session in Sessions.Keys)
+                {
+                    try
+                    {
+                        session.Command(line);
+                    }
+                    catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+                    {
+                        Console.WriteLine($"command not sent: {e.Message}");
+                    }
+                }
             }
         }
 

@@ -18,6 +18,7 @@ namespace Shared.Client.Tokens
         private AuthorizationData _authorizationData;
         private TokenValidity _claimsTokenValidity;
         private TokenValidity _entitlementTokensValidity;
+        private (string tokenId, DateTime time) _revocation;
 
         public event Action<ClaimsToken> OnClaimsTokenUpdated;
         public event Action<AuthorizationData> OnEntitlementTokensUpdated;
@@ -100,7 +101,8 @@ namespace Shared.Client.Tokens
         }
 
         /// <summary>
-        /// Seconds until the current claims token expires; 0 for any other token id.
+        /// Seconds until the current claims token is revoked (by the last SetRevocationTime for
+        /// it), else until it expires; 0 for any other token id.
         /// </summary>
         public int GetRevocationTime(string tokenId)
         {
@@ -109,7 +111,14 @@ namespace Shared.Client.Tokens
             {
                 return 0;
             }
-            return (int)Math.Max(0, Math.Min(int.MaxValue, (token.Info.ExpiresUtc - DateTime.UtcNow).TotalSeconds));
+            DateTime time;
+            lock (_lock) time = _revocation.tokenId == tokenId ? _revocation.time : token.Info.ExpiresUtc;
+            return (int)Math.Max(0, Math.Min(int.MaxValue, (time - DateTime.UtcNow).TotalSeconds));
+        }
+
+        public void SetRevocationTime(string tokenId, int secondsLeft)
+        {
+            lock (_lock) _revocation = (tokenId, DateTime.UtcNow.AddSeconds(secondsLeft));
         }
 
         public void CleanUp()

@@ -55,6 +55,8 @@ namespace Shared.Tests.Controller
             Assert.Null(provider.GetEntitlementToken("Lab"));
             Assert.InRange(provider.GetRevocationTime("c1"), 2990, 3000);
             Assert.Equal(0, provider.GetRevocationTime("other"));
+            provider.SetRevocationTime("c1", 30);
+            Assert.InRange(provider.GetRevocationTime("c1"), 29, 30);
             provider.CleanUp();
             Assert.Equal(new object[] { token, data, token, data, null, null }, events);
         }

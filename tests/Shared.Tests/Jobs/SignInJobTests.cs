@@ -1,18 +1,20 @@
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Shared.Tests.Controller;
 using Xunit;
 
 namespace Shared.Tests.Jobs
 {
     /// <summary>
-    /// Jobs 8 and 9 as a UI does them, the test acting as the browser for SAML. Own controller
+    /// Jobs 8 and 9 and the SAML renewal of job 10 as a UI does them, the test acting as the browser for SAML. Own controller
     /// instance: on-boarding state lives in it. Tests using the fixed SAML port 29001 belong to
     /// the collection "SAML port" so they never run at the same time.
     /// </summary>
@@ -26,21 +28,37 @@ namespace Shared.Tests.Jobs
             _controller = controller;
         }
 
+        /// <summary>
+        /// Carol's claims token lives 60 s, so the renewal prompt comes after 30 s.
+        /// </summary>
         [Fact]
-        public async Task SamlSignInThroughTheBrowserPage()
+        public async Task SamlSignInThroughTheBrowserPageAndItsRenewal()
         {
+            var file = Path.Combine(_controller.Dir, "controller.json");
+            var data = JObject.Parse(File.ReadAllText(file));
+            data["users"].First(u => (string)u["username"] == "carol")["claimsTokenSeconds"] = 60;
+            File.WriteAllText(file, data.ToString());
             using var core = new CoreProcess();
             using var ui = SignInTo(core, "sso");
-            ui.Answer(ui.WaitForTask("saml"), new { });
-            var url = core.Process.WaitForLine("Starting the browser to ").Split("Starting the browser to ")[1].TrimEnd('.');
-
             using var browser = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
-            var page = await browser.GetStringAsync(url);
-            var form = Regex.Match(page, "action=\"([^\"]+)\".*name=\"SAMLResponse\" value=\"([^\"]+)\"");
-            var closing = await browser.PostAsync(form.Groups[1].Value, new FormUrlEncodedContent(new Dictionary<string, string> { ["SAMLResponse"] = form.Groups[2].Value }));
-            Assert.True(closing.IsSuccessStatusCode);
-            Assert.DoesNotContain("[SUCCESS]", await closing.Content.ReadAsStringAsync());
+            async Task Browse()
+            {
+                var url = core.Process.WaitForLine("Starting the browser to ").Split("Starting the browser to ")[1].TrimEnd('.');
+                var page = await browser.GetStringAsync(url);
+                var form = Regex.Match(page, "action=\"([^\"]+)\".*name=\"SAMLResponse\" value=\"([^\"]+)\"");
+                var closing = await browser.PostAsync(form.Groups[1].Value, new FormUrlEncodedContent(new Dictionary<string, string> { ["SAMLResponse"] = form.Groups[2].Value }));
+                Assert.True(closing.IsSuccessStatusCode);
+                Assert.DoesNotContain("[SUCCESS]", await closing.Content.ReadAsStringAsync());
+            }
+
+            ui.Answer(ui.WaitForTask("saml"), new { });
+            await Browse();
             Assert.Equal("Carol Cole", (string)ui.WaitFor(m => (string)m["status"] == "connecting")["user"]["name"]);
+
+            ui.Answer(ui.WaitForTask("renewSamlToken", null, 90), new { });
+            await Browse();
+            core.Process.WaitForLine("Authentication succeeded");
+            ui.WaitFor(m => m["tasks"].All(t => (string)t["type"] != "renewSamlToken"));
         }
 
         [Fact]

@@ -91,6 +91,15 @@ namespace Shared.Tests.Jobs
             Assert.Equal(new[] { "Lab", "Office" }, model["services"].Select(s => (string)s["name"]).OrderBy(n => n));
             ui.WaitFor(m => m["tunService"]?["routes"]?.Values<string>().Contains("10.31.0.0/16") == true);
 
+            office.Process.StandardInput.WriteLine("token-renewal");
+            office.WaitForLine("sent token-renewal request");
+            office.WaitForLine("update-tokens ok");
+            office.Process.StandardInput.WriteLine("session-removed admin");
+            office.WaitForLine("sent session-removed request");
+            office.WaitForLine("login ok");
+            // The tunnel replays its cached tokens once; the core logs in again on its own.
+            office.WaitForLine("login ok");
+
             ui.Call("reinitializeConnections");
             ui.WaitFor(m => (string)m["status"] == "connecting");
             office.WaitForLine("client disconnected");

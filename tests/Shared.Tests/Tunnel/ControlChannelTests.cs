@@ -102,6 +102,7 @@ namespace Shared.Tests.Tunnel
             Assert.Equal(TokenValidity.NeedsRefresh, _tokens.Values["ClaimsTokenValidity"]);
             Ask("token-revocation", "{\"tokenId\":\"t\",\"secondsLeft\":60}", 3);
             Assert.Equal(TokenValidity.Expiring, _tokens.Values["ClaimsTokenValidity"]);
+            Assert.Equal(new object[] { "t", 60 }, _tokens.Calls.Single(c => c.Name == "SetRevocationTime").Args);
 
             Ask("otp", "{\"message\":\"code?\",\"seed\":true}", 4);
             var remedy = _remedies.Calls.Single().Args;

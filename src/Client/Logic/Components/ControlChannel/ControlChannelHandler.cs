@@ -58,6 +58,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
         public void TokenRevocation(TokenRevocation tokenRevocation)
         {
             Log.Info($"Gateway '{_gatewayName}' revokes claims token [{tokenRevocation.TokenId}] in {tokenRevocation.SecondsLeft} s.");
+            _tokenProvider.SetRevocationTime(tokenRevocation.TokenId, tokenRevocation.SecondsLeft);
             _tokenProvider.ClaimsTokenValidity = TokenValidity.Expiring;
         }
 

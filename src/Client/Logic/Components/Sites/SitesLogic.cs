@@ -25,6 +25,19 @@ namespace Shared.Client.Logic.Components.Sites
         {
             _siteStatusProvider = siteStatusProvider;
             _gatewayLogicFactory = gatewayLogicFactory;
+            // The driver reconnects a dropped site at once, often before the next synchronisation
+            // sees it down, so the drop itself ends the site's gateway logic and the next one logs
+            // in again.
+            _siteStatusProvider.OnVpndDisconnected += site =>
+            {
+                lock (_gateways)
+                {
+                    if (_gateways.ContainsKey(site))
+                    {
+                        Remove(site);
+                    }
+                }
+            };
         }
 
         public LogicStatus Status

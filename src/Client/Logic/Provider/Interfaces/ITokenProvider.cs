@@ -13,6 +13,7 @@ namespace Shared.Client.Logic.Provider.Interfaces
         event System.Action<AuthorizationData> OnEntitlementTokensUpdated;
         EntitlementToken GetEntitlementToken(string siteName);
         int GetRevocationTime(string tokenId);
+        void SetRevocationTime(string tokenId, int secondsLeft);
         void CleanUp();
     }
 }
