@@ -42,7 +42,9 @@ namespace Shared.Tests.Jobs
                 Assert.Equal(new[] { "Office", "Lab" }, ui.Model["entitlements"].Select(e => (string)e["siteName"]));
                 Assert.Equal("No SMB out", (string)ui.Model["ringfenceRules"][0]["name"]);
                 Assert.Equal("Welcome to the stand-in controller.", (string)ui.WaitForTask("messageOfTheDay")["message"]);
-                Assert.Contains("5 day", (string)ui.WaitForTask("passwordExpiration")["message"]);
+                var warning = ui.WaitForTask("passwordExpiration");
+                Assert.Contains("5 day", (string)warning["message"]);
+                Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\.\d{7}Z$", (string)warning["expirationTimestamp"]);
             }
 
             core.Stop();

@@ -33,7 +33,8 @@ namespace Shared.Tests.Jobs
             {
                 while (true)
                 {
-                    var message = JObject.Parse(_client.ReadMessage());
+                    // Strings stay as sent: no date parsing.
+                    var message = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(_client.ReadMessage(), new Newtonsoft.Json.JsonSerializerSettings { DateParseHandling = Newtonsoft.Json.DateParseHandling.None });
                     if ((string)message["method"] == "save")
                     {
                         _models.Add((JObject)message["params"]);

@@ -42,6 +42,7 @@ namespace Shared.Client.Logic.Components.Controller
         public const int ClientApiVersion = 1;
 
         private static readonly JsonSerializerSettings RequestSettings = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
+        private static readonly JsonSerializerSettings AnswerSettings = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
 
         private readonly int _connectionTimeout;
         private CookieContainer _cookies = new CookieContainer();
@@ -360,7 +361,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             try
             {
-                return JsonConvert.DeserializeObject<T>(text);
+                return JsonConvert.DeserializeObject<T>(text, AnswerSettings);
             }
             catch (JsonException e)
             {
