@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Newtonsoft.Json.Linq;
 using Shared.Tests.Support;
 
 namespace Shared.Tests.Controller
@@ -25,6 +26,17 @@ namespace Shared.Tests.Controller
         /// The address with the CA fingerprint and default provider in its path.
         /// </summary>
         public string UrlConfig { get; }
+
+        /// <summary>
+        /// Changes the data file, which the stand-in reads again on every request.
+        /// </summary>
+        public void Change(Action<JObject> change)
+        {
+            var file = Path.Combine(Dir, "controller.json");
+            var data = JObject.Parse(File.ReadAllText(file));
+            change(data);
+            File.WriteAllText(file, data.ToString());
+        }
 
         public void Dispose()
         {

@@ -1,13 +1,11 @@
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using Shared.Tests.Controller;
 using Xunit;
 
@@ -34,10 +32,7 @@ namespace Shared.Tests.Jobs
         [Fact]
         public async Task SamlSignInThroughTheBrowserPageAndItsRenewal()
         {
-            var file = Path.Combine(_controller.Dir, "controller.json");
-            var data = JObject.Parse(File.ReadAllText(file));
-            data["users"].First(u => (string)u["username"] == "carol")["claimsTokenSeconds"] = 60;
-            File.WriteAllText(file, data.ToString());
+            _controller.Change(data => data["users"].First(u => (string)u["username"] == "carol")["claimsTokenSeconds"] = 60);
             using var core = new CoreProcess();
             using var ui = SignInTo(core, "sso");
             using var browser = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });

@@ -45,19 +45,19 @@ namespace Shared.Tests.Jobs
         /// </summary>
         private UiSession SignIn(int office, int lab)
         {
-            var file = Path.Combine(_controller.Dir, "controller.json");
-            var data = JObject.Parse(File.ReadAllText(file));
-            foreach (var site in data["sites"])
+            _controller.Change(data =>
             {
-                var port = (string)site["name"] == "Office" ? office : lab;
-                site["gateways"][0]["vpndUrl"] = "127.0.0.1:" + port;
-                site["gateways"][0]["controlChannelUrl"] = "https://127.0.0.1:" + port;
-                site["entitlementBasedRouting"] = true;
-            }
-            var alice = data["users"].First(u => (string)u["username"] == "alice");
-            alice["secondFactor"] = "totp";
-            alice["totpSecret"] = Secret;
-            File.WriteAllText(file, data.ToString());
+                foreach (var site in data["sites"])
+                {
+                    var port = (string)site["name"] == "Office" ? office : lab;
+                    site["gateways"][0]["vpndUrl"] = "127.0.0.1:" + port;
+                    site["gateways"][0]["controlChannelUrl"] = "https://127.0.0.1:" + port;
+                    site["entitlementBasedRouting"] = true;
+                }
+                var alice = data["users"].First(u => (string)u["username"] == "alice");
+                alice["secondFactor"] = "totp";
+                alice["totpSecret"] = Secret;
+            });
 
             var tun = StubProcess.FreePort();
             Keep(new StubProcess("TunDriver", "--port", tun.ToString())).WaitForLine("listening on");
