@@ -223,10 +223,6 @@ namespace Shared.Proxy
                 // cache is false so this resend does not feed back into the cache it is reading.
                 SendTo(login.ToString(), false);
             }
-
-            // The cache is cleared after each resend, so tokens are replayed once per reconnect.
-            // Later login or update-tokens messages refill it.
-            ResetCachedTokens();
         }
 
         private void ResetCachedTokens()

@@ -315,8 +315,17 @@ namespace Shared.Client.Logic
             Shutdown();
 
             _tokenProvider.OnClaimsTokenUpdated -= TokenProviderOnClaimsTokenUpdated;
+            _tokenProvider.OnEntitlementTokensUpdated -= TokenProviderOnEntitlementTokenUpdated;
+            _actionCenterProvider.OnShutdown -= HandleOnShutdown;
             _actionCenterProvider.OnLogout -= HandleOnLogout;
             _actionCenterProvider.OnReady -= HandleOnReady;
+            _actionCenterProvider.OnWipeData -= HandleOnWipeData;
+            _actionCenterProvider.OnSettingsUpdated -= HandleOnSettingsUpdate;
+            _actionCenterProvider.OnEncodedMimeUrlInvoked -= HandleOnEncodedMimeUrlInvoked;
+            _actionCenterProvider.OnLocaleInvoked -= HandleOnLocaleInvoked;
+            _actionCenterProvider.OnReinitializeConnections -= HandleOnReinitializeConnections;
+            _actionCenterProvider.OnConfirmVersionUpdateInvoked -= HandleOnConfirmVersionUpdateInvoked;
+            _actionCenterProvider.OnCleanUpState -= ActionCenterProviderOnCleanUpState;
             Log.Debug("Dispose finished");
         }
 
@@ -578,20 +587,21 @@ namespace Shared.Client.Logic
 
         private void UpdateToQueuedState()
         {
-            if (_queuedState == null)
+            // Taken and cleared in one step, so a state queued during the transition is kept.
+            var queuedState = Interlocked.Exchange(ref _queuedState, null);
+            if (queuedState == null)
             {
                 return;
             }
 
-            Log.Debug($"Queued state '{_queuedState}']");
+            Log.Debug($"Queued state '{queuedState}']");
 
-            if (_queuedState is DisconnectingState)
+            if (queuedState is DisconnectingState)
             {
                 _actionCenterProvider.CleanUp();
             }
 
-            UpdateInternalState(_queuedState);
-            _queuedState = null;
+            UpdateInternalState(queuedState);
         }
 
         /// <summary>
@@ -680,7 +690,7 @@ namespace Shared.Client.Logic
         private void HandleOnReinitializeConnections()
         {
             Log.Info("Site connections will be reinitialized.");
-            _tunDriverLogic.ReinitializeConnections();
+            _tunDriverLogic?.ReinitializeConnections();
             (_internalState as LoggedInState)?.ResetTimeout(_settingsManager.TimeoutSettings.ConnectingStatusTimeout);
             NotifyNewState(_internalState);
         }

@@ -8,6 +8,7 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Tokens;
 using Shared.Openssl.Exceptions;
+using Shared.Tests.Support;
 using Xunit;
 
 namespace Shared.Tests.Controller
@@ -45,6 +46,35 @@ namespace Shared.Tests.Controller
             using var vpn = X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(client.Certificates.VpnCertificate), null);
             Assert.True(vpn.HasPrivateKey);
             Assert.Equal(new X500DistinguishedName(client.Tokens.ClaimsToken.Info.DistinguishedName).RawData, vpn.SubjectName.RawData);
+        }
+
+        /// <summary>
+        /// The controller restarts on the same port with another CA between choosing it and
+        /// signing in; the client moves to the stored next CA and signs in again.
+        /// </summary>
+        [Fact]
+        public void SignInAfterTheControllerMovedToTheNextCaKeepsThePasswordWarning()
+        {
+            var port = StubProcess.FreePort().ToString();
+            var dirs = new[] { Directory.CreateTempSubdirectory().FullName, Directory.CreateTempSubdirectory().FullName };
+            using var client = new SignInClient();
+            using (var first = new StubProcess("Controller", "--port", port, "--data", dirs[0]))
+            {
+                client.SetController(first.WaitForLine("listening on ").Substring("listening on ".Length));
+            }
+            using (var second = new StubProcess("Controller", "--port", port, "--data", dirs[1]))
+            {
+                second.WaitForLine("listening on ");
+                client.Storage.StoreNextCaCertificate("127.0.0.1", File.ReadAllText(Path.Combine(dirs[1], "ca.pem")));
+
+                var loginData = client.Login(new CredentialProvider { Name = "local", Credentials = new Credentials("alice", "alice-pass") });
+                Assert.Contains(loginData.Consumables, c => c is PasswordWarningConsumable);
+                Assert.Equal(File.ReadAllText(Path.Combine(dirs[1], "ca.pem")), client.Certificates.CaCertificate);
+            }
+            foreach (var dir in dirs)
+            {
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]

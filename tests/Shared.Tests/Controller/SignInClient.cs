@@ -57,14 +57,15 @@ namespace Shared.Tests.Controller
         public readonly CertificateProvider Certificates;
         public readonly UntrustedClaimsHandler DeviceClaims = new UntrustedClaimsHandler(new NullSystemInformationProvider(), new DefaultOnDemandClaimProvider(), new NullDeviceScriptHandler());
         public readonly ControllerLoginApi LoginApi;
+        public readonly FileSecureStorage Storage;
 
         private readonly string _data = Directory.CreateTempSubdirectory().FullName;
 
         public SignInClient()
         {
-            var storage = new FileSecureStorage(_data);
-            Certificates = new CertificateProvider(storage, Tokens);
-            LoginApi = new ControllerLoginApi(new ControllerApi(storage, Certificates, Tokens, DeviceClaims, 10), Certificates, storage, Tokens);
+            Storage = new FileSecureStorage(_data);
+            Certificates = new CertificateProvider(Storage, Tokens);
+            LoginApi = new ControllerLoginApi(new ControllerApi(Storage, Certificates, Tokens, DeviceClaims, 10), Certificates, Storage, Tokens);
         }
 
         public void Dispose()
@@ -78,9 +79,11 @@ namespace Shared.Tests.Controller
             return certificate;
         }
 
-        public void Login(IdentityProvider provider)
+        public LoginData Login(IdentityProvider provider)
         {
-            LoginApi.Login(new LoginData(new DeviceInfo { DeviceId = "test-device" }) { IdentityProvider = provider }, Messages);
+            var loginData = new LoginData(new DeviceInfo { DeviceId = "test-device" }) { IdentityProvider = provider };
+            LoginApi.Login(loginData, Messages);
+            return loginData;
         }
     }
 }

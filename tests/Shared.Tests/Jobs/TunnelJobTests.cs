@@ -97,7 +97,7 @@ namespace Shared.Tests.Jobs
             office.Process.StandardInput.WriteLine("session-removed admin");
             office.WaitForLine("sent session-removed request");
             office.WaitForLine("login ok");
-            // The tunnel replays its cached tokens once; the core logs in again on its own.
+            // The tunnel replays its cached tokens; the core logs in again on its own.
             office.WaitForLine("login ok");
 
             ui.Call("reinitializeConnections");

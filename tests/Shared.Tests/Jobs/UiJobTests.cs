@@ -121,12 +121,15 @@ namespace Shared.Tests.Jobs
             using var core = new CoreProcess();
             using var ui = new UiSession(core.Port);
             ui.Call("ready");
+            Assert.Null(ui.Call("reinitializeConnections")["error"]);
             ui.Answer(ui.WaitForTask("userApproval"), new { });
             ui.Answer(ui.WaitForTask("controllerUrl"), new { inputtedControllerUrl = _controller.Url });
             ui.Answer(ui.WaitForTask("trustCertificate"), new { trusted = true });
             ui.Call("cancelTask", new[] { (string)ui.WaitForTask("identityProvider")["id"] });
             ui.Answer(ui.WaitForTask("controllerUrl"), new { inputtedControllerUrl = _controller.Url });
-            ui.Answer(ui.WaitForTask("identityProvider"), new { selectedProvider = "local" });
+            var providers = ui.WaitForTask("identityProvider");
+            ui.Answer(providers, new { selectedProvider = "local", gotoProvider = true });
+            ui.Answer(ui.WaitForTask("identityProvider", t => (string)t["id"] != (string)providers["id"]), new { selectedProvider = "local" });
             ui.Answer(ui.WaitForTask("credentials"), new { username = "alice", password = "alice-pass", rememberMe = true });
             ui.WaitFor(m => (string)m["status"] == "connecting");
 

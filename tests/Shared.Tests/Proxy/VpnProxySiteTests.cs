@@ -126,6 +126,14 @@ namespace Shared.Tests.Proxy
                 Assert.Equal("Up live", RecordingTun.Next(tun.Statuses));
                 Assert.Equal("remove 10.1.0.0/16", RecordingTun.Next(tun.Routes));
                 Assert.Equal("add 10.3.0.0/16", RecordingTun.Next(tun.Routes));
+
+                // A second reconnect with no login in between replays the cache again.
+                site.CloseTunnel();
+                Assert.Equal("Down", RecordingTun.Next(tun.Statuses));
+                Assert.True(site.Connect(p12, ca, tun));
+                Pump(site);
+                Assert.Equal("Connected live", RecordingTun.Next(tun.Statuses));
+                Assert.Equal("Up live", RecordingTun.Next(tun.Statuses));
                 site.CloseTunnel();
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
@@ -22,9 +23,7 @@ namespace Shared.Client.Service.AppConnection
     public class LiveLogic
     {
         /// <summary>
-        /// The counter is static and incremented without a lock, so ids are unique within the
-        /// process only while callers serialize their access. The SendUiRootModel lock and the
-        /// lock(_logic) in LiveRpc are two separate locks.
+        /// The counter is static and incremented atomically, so ids are unique within the process.
         /// </summary>
         private static int _uniqueId = 0;
         private readonly object _lock = new object();
@@ -56,8 +55,7 @@ namespace Shared.Client.Service.AppConnection
 
         private static string GenerateNewId()
         {
-            _uniqueId++;
-            return _uniqueId.ToString();
+            return Interlocked.Increment(ref _uniqueId).ToString();
         }
 
         public void Ready()
@@ -68,7 +66,10 @@ namespace Shared.Client.Service.AppConnection
 
         public LiveUiContract GetStatus()
         {
-            return CreateLiveUiContract();
+            lock (_lock)
+            {
+                return CreateLiveUiContract();
+            }
         }
 
         private IAction FindAction(string id)

@@ -267,8 +267,8 @@ namespace Shared.Client.Logic.Components.Controller
                     // error propagates.
                     throw;
                 }
-                // Migration was performed with success - try authenticate again if this was because of certificate, otherwise let any other exceptions be handled
-                _controllerApi.UpdateClaimsToken(loginData.DeviceInfo, loginData.IdentityProvider);
+                // Migration was performed with success - try authenticate again through the same handlers, so a warning is kept and errors are converted
+                LoginController(loginData, authenticationDisplayMessage);
             }
             catch (HttpSeeOtherException)
             {

@@ -29,9 +29,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
         public override string ToString()
         {
-            // This string includes the password in plain text, so it is kept out of log calls
-            // here.
-            return $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {Password}";
+            return $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {Password != null}";
         }
 
         protected override void SubmitResponse(LiveEnterPasswordCredentialsActionContract contract)

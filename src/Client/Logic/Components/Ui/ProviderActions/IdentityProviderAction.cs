@@ -35,8 +35,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         protected override void SubmitResponse(LiveIdentityProviderContract contract)
         {
             Log.Debug($"provider '{contract.SelectedProvider}'");
-            // GotoProvider from the contract is not passed on and falls back to false.
-            Submit(contract.SelectedProvider, contract.GotoControllerUrl);
+            Submit(contract.SelectedProvider, contract.GotoControllerUrl, contract.GotoProvider);
         }
 
 
