@@ -55,26 +55,19 @@ namespace Shared.Tests.Controller
         [Fact]
         public void SignInAfterTheControllerMovedToTheNextCaKeepsThePasswordWarning()
         {
-            var port = StubProcess.FreePort().ToString();
-            var dirs = new[] { Directory.CreateTempSubdirectory().FullName, Directory.CreateTempSubdirectory().FullName };
+            var port = StubProcess.FreePort();
             using var client = new SignInClient();
-            using (var first = new StubProcess("Controller", "--port", port, "--data", dirs[0]))
+            using (var first = new StandInController(port))
             {
-                client.SetController(first.WaitForLine("listening on ").Substring("listening on ".Length));
+                client.SetController(first.Url);
             }
-            using (var second = new StubProcess("Controller", "--port", port, "--data", dirs[1]))
-            {
-                second.WaitForLine("listening on ");
-                client.Storage.StoreNextCaCertificate("127.0.0.1", File.ReadAllText(Path.Combine(dirs[1], "ca.pem")));
+            using var second = new StandInController(port);
+            var nextCa = File.ReadAllText(Path.Combine(second.Dir, "ca.pem"));
+            client.Storage.StoreNextCaCertificate("127.0.0.1", nextCa);
 
-                var loginData = client.Login(new CredentialProvider { Name = "local", Credentials = new Credentials("alice", "alice-pass") });
-                Assert.Contains(loginData.Consumables, c => c is PasswordWarningConsumable);
-                Assert.Equal(File.ReadAllText(Path.Combine(dirs[1], "ca.pem")), client.Certificates.CaCertificate);
-            }
-            foreach (var dir in dirs)
-            {
-                Directory.Delete(dir, true);
-            }
+            var loginData = client.Login(new CredentialProvider { Name = "local", Credentials = new Credentials("alice", "alice-pass") });
+            Assert.Contains(loginData.Consumables, c => c is PasswordWarningConsumable);
+            Assert.Equal(nextCa, client.Certificates.CaCertificate);
         }
 
         [Fact]

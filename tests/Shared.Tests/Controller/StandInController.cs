@@ -12,9 +12,13 @@ namespace Shared.Tests.Controller
     {
         private readonly StubProcess _process;
 
-        public StandInController()
+        public StandInController() : this(StubProcess.FreePort())
         {
-            _process = new StubProcess("Controller", "--port", StubProcess.FreePort().ToString(), "--data", Dir);
+        }
+
+        internal StandInController(int port)
+        {
+            _process = new StubProcess("Controller", "--port", port.ToString(), "--data", Dir);
             Url = _process.WaitForLine("listening on ").Substring("listening on ".Length);
             UrlConfig = _process.WaitForLine("url config: ").Substring("url config: ".Length);
         }
