@@ -1,4 +1,4 @@
-// Namespaces that files of src import but in which no type is needed (yet).
+// Namespaces that some files import but that hold no types.
 
 namespace Shared.Client.Decoupler
 {

@@ -11,7 +11,7 @@ using Xunit;
 namespace Shared.Tests.Jobs
 {
     /// <summary>
-    /// Jobs 16 and 17: the start program in service mode configured over its service link with
+    /// Service and headless modes: the start program in service mode configured over its service link with
     /// the configurator example's classes, then in headless mode on the same data folder.
     /// </summary>
     public class ServiceJobTests : IClassFixture<StandInController>

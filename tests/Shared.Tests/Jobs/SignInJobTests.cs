@@ -12,7 +12,7 @@ using Xunit;
 namespace Shared.Tests.Jobs
 {
     /// <summary>
-    /// Jobs 8 and 9 and the SAML renewal of job 10 as a UI does them, the test acting as the browser for SAML. Own controller
+    /// SAML sign-in and renewal and the on-boarding second factor as a UI does them, the test acting as the browser for SAML. Own controller
     /// instance: on-boarding state lives in it. Tests using the fixed SAML port 29001 belong to
     /// the collection "SAML port" so they never run at the same time.
     /// </summary>

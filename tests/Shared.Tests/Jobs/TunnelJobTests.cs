@@ -10,7 +10,7 @@ using Xunit;
 namespace Shared.Tests.Jobs
 {
     /// <summary>
-    /// Jobs 11 and 12 as a UI sees them: the start program with the tunnel-driver stand-in, a
+    /// Sites connecting and remedies asked by gateways as a UI sees them: the start program with the tunnel-driver stand-in, a
     /// gateway stand-in per site and its own controller stand-in.
     /// </summary>
     public sealed class TunnelJobTests : IDisposable

@@ -7,7 +7,7 @@ using Xunit;
 namespace Shared.Tests.Jobs
 {
     /// <summary>
-    /// Jobs 1-6 and 15 as a UI does them: the start program in app mode, the controller stand-in,
+    /// Start, first-run approval, address, trust, provider and password sign-in and the UI calls as a UI does them: the start program in app mode, the controller stand-in,
     /// a websocket client.
     /// </summary>
     public class UiJobTests : IClassFixture<StandInController>

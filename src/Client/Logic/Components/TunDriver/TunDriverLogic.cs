@@ -19,7 +19,7 @@ using Timeout = Shared.Base.Types.Timeout;
 namespace Shared.Client.Logic.Components.TunDriver
 {
     /// <summary>
-    /// Keeps the "tun" channel to the tunnel driver (DESIGN.md §2): one JSON object a line with a
+    /// Keeps the "tun" channel to the tunnel driver: one JSON object a line with a
     /// "type". A reader thread queues the driver's lines; Process (logic thread) connects with
     /// backoff, applies them and sends what is pending. Only hello mismatches
     /// (ApiVersionIncompatibleException) and fatal driver errors (TunDriverMalfunctionException)

@@ -9,8 +9,8 @@ using Shared.Client.Logic.Provider.Interfaces;
 namespace Shared.Client.Logic.Components.ControlChannel.Factory
 {
     /// <summary>
-    /// Opens the control channel of one gateway: the channel id is the site name (DESIGN.md §2),
-    /// so the tunnel driver relays it to the gateway that site is connected to.
+    /// Opens the control channel of one gateway: the channel id is the site name, so the
+    /// tunnel driver relays it to the gateway that site is connected to.
     /// </summary>
     public class ControlChannelFactory : IControlChannelFactory
     {
