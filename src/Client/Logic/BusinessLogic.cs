@@ -543,11 +543,11 @@ namespace Shared.Client.Logic
 
                 // The remember-me flag is turned off and the provider is saved again, so the next
                 // start does not sign in with the removed credentials.
-                var idp = IDefaultsManager_SelectedProvider.GetSelectedProvider(_settingsManager);
+                var idp = SelectedProviderExtensions.GetSelectedProvider(_settingsManager);
                 if (idp is IRememberMe identityProviderRememberMe)
                 {
                     identityProviderRememberMe.SetRememberMe(false);
-                    IDefaultsManager_SelectedProvider.SetSelectedProvider(_settingsManager, idp);
+                    SelectedProviderExtensions.SetSelectedProvider(_settingsManager, idp);
                 }
             }
 

@@ -11,7 +11,7 @@ namespace Shared.Client.Logic.IdentityProviders
     /// The provider chosen last, kept in the settings as JSON: the provider's list entry plus
     /// rememberMe and certificateName, never a password or token.
     /// </summary>
-    public static class IDefaultsManager_SelectedProvider
+    public static class SelectedProviderExtensions
     {
         /// <summary>
         /// Null when none is stored or the stored one cannot be read.
