@@ -706,9 +706,9 @@ namespace Shared.Proxy
             bool success = false;
 
             // If packets is too big, let it fail.
-            if (len + 4 > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
+            if (len + CTRL_MSG_HDR_SIZE > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
             {
-                Log.Debug($"Packet size too large for DTLS: {len + 4}");
+                Log.Debug($"Packet size too large for DTLS: {len + CTRL_MSG_HDR_SIZE}");
                 return false;
             }
 
@@ -731,8 +731,8 @@ namespace Shared.Proxy
                     int seglen = len - pos;
                     if (seglen > MAX_FRAGMENT_DATA_LEN)
                         seglen = MAX_FRAGMENT_DATA_LEN;
-                    fragpacket[2] = (byte)((seglen + 6) / 256);
-                    fragpacket[3] = (byte)((seglen + 6) % 256);
+                    fragpacket[2] = (byte)((seglen + CTRL_FRAGMENT_HDR_SIZE) / 256);
+                    fragpacket[3] = (byte)((seglen + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     fragpacket[4] = VpnSubTypeJsonRpc;
                     fragpacket[5] = ZlibCompression;
                     // The receiver uses "bytes left after this segment" to check order and

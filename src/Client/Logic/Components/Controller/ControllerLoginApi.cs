@@ -460,7 +460,7 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 string message = null;
                 // Only 401 bodies are parsed for a server message; other codes leave message null.
-                if (ex.StatusCode == 401)
+                if (ex.StatusCode == HttpResponseCode.Http_Unauthorized)
                 {
                     var contract = Json.Serializer.ToObject<ControllerErrorContract>(ex.Body);
                     message = contract.Message;
@@ -472,7 +472,7 @@ namespace Shared.Client.Logic.Components.Controller
                 var state = (seed as RadiusChallenge)?.State;
                 // With a RADIUS state present, 401 or 500 asks the caller to start a new challenge
                 // rather than show an error.
-                if (!string.IsNullOrEmpty(state) && (ex.StatusCode == 401 || ex.StatusCode == 500))
+                if (!string.IsNullOrEmpty(state) && (ex.StatusCode == HttpResponseCode.Http_Unauthorized || ex.StatusCode == HttpResponseCode.Http_InternalServerError))
                 {
                     throw new RadiusReinitializeException(ex, message);
                 }
