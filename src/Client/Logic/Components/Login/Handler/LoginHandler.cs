@@ -62,8 +62,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 		public bool AutoLogin(out LoginHandlerResult loginResult, bool allowAutoLogin, bool displayAction = false)
 		{
 			// Wizard is not used on auto login
-            T action = _consumerAction;
-			action.WizardEnabled = false;
+			_consumerAction.WizardEnabled = false;
 			loginResult = null;
 
 			// Returns false without touching the task, so the caller can fall back to Start.
@@ -117,27 +116,22 @@ namespace Shared.Client.Logic.Components.Login.Handler
 		public Task<LoginHandlerResult> Start(ErrorMessage errorMessage = null)
 		{
 			Log.Info($"User input required for '{GetType().Name}'.");
-            T action = _consumerAction;
-            action.ErrorMessage = errorMessage;
+			_consumerAction.ErrorMessage = errorMessage;
 			DefaultActionData(_consumerAction);
 
-		    action = _consumerAction;
 			// DefaultActionData may already have called Finish, so the completed task is returned
 			// without registering handlers or showing the step.
-			if (action.GotoAuthentication)
+			if (_consumerAction.GotoAuthentication)
 			{
 				// Oops... some control object set the default action data to go directly
 				// to authentication. Provider initial data wants this!
 				return _taskSource.Task;
 			}
 
-		    action = _consumerAction;
 			// Handlers are attached on each Start and detached in Finish; starting again without
 			// Finish would attach them twice.
-			action.OnUserInput += HandleInputLoginAction;
-
-		    action = _consumerAction;
-			action.OnCancel += HandleCancelLoginAction;
+			_consumerAction.OnUserInput += HandleInputLoginAction;
+			_consumerAction.OnCancel += HandleCancelLoginAction;
 
 			RequestNewInput(_consumerAction);
 
@@ -163,14 +157,13 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
 		private void HandleInputLoginAction()
 		{
-		    T action = _consumerAction;
-			if (action.GotoControllerUrl)
+			if (_consumerAction.GotoControllerUrl)
 			{
 				Log.Debug("GotoControllerUrl");
 
 				Finish(new LoginHandlerResult(LoginState.ControllerUrl));
 			}
-			else if (action.GotoProvider)
+			else if (_consumerAction.GotoProvider)
 			{
 				Log.Debug("GotoIdentityProvider");
 
@@ -206,10 +199,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
 		protected void Finish(LoginHandlerResult result)
 		{
 			Log.Debug($"Finish handler with new state '{result.LoginState}'");
-		    T action = _consumerAction;
-			action.OnUserInput -= HandleInputLoginAction;
-		    action = _consumerAction;
-			action.OnCancel -= HandleCancelLoginAction;
+			_consumerAction.OnUserInput -= HandleInputLoginAction;
+			_consumerAction.OnCancel -= HandleCancelLoginAction;
 
 			CleanUp();
 			ActionCenter.RemoveRequest(_consumerAction);
