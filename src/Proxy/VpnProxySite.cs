@@ -644,8 +644,7 @@ namespace Shared.Proxy
         /// </summary>
         private uint GetUInt32(byte[] x, int pos)
         {
-            uint ret = (uint)x[pos] << 24 | (uint)x[pos + 1] << 16 | (uint)x[pos + 2] << 8 | (uint)x[pos + 3];
-            return ret;
+            return (uint)x[pos] << 24 | (uint)x[pos + 1] << 16 | (uint)x[pos + 2] << 8 | (uint)x[pos + 3];
         }
 
 

@@ -28,7 +28,7 @@ namespace Shared.Openssl
 
         private static LogCallback _logCallback;
 
-        public static void set_log_callback(OpenSslWrapper.LogCallback callback, OpenSslWrapper.ShimLogLevel level)
+        public static void set_log_callback(LogCallback callback, ShimLogLevel level)
         {
             _logCallback = callback;
         }

@@ -28,9 +28,7 @@ namespace Shared.Base.Types
 
         private static double TimeDiff(DateTime start, DateTime now)
         {
-            var ts = now - start;
-            var result = ts.TotalSeconds;
-            return Math.Round(result, 2);
+            return Math.Round((now - start).TotalSeconds, 2);
         }
 
         /// <summary>

@@ -44,12 +44,11 @@ namespace Shared.Client.Logic
             var controllerApi = new ControllerApi(storage, certificateProvider, tokenProvider, untrustedClaimsHandler, timeouts.ConnectionTimeout);
             var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, storage, tokenProvider);
             var providerHandlerFactory = new ProviderHandlerFactory();
-            var remedyLogicFactory = new RemedyLogicFactory(ActionCenter, controllerApi, untrustedClaimsHandler, providerHandlerFactory);
 
             return new BusinessLogic(
                 new LoginLogicFactory(ActionCenter, controllerLoginApi, settings, storage, certificateProvider, providerHandlerFactory, config.FIDO2Communication),
                 new TunDriverLogicFactory(_tunCommunicationFactory, timeouts),
-                remedyLogicFactory,
+                new RemedyLogicFactory(ActionCenter, controllerApi, untrustedClaimsHandler, providerHandlerFactory),
                 new ControllerLogicFactory(settings, controllerApi, ActionCenter, providerHandlerFactory, tokenProvider, certificateProvider),
                 new SitesLogicFactory(_tunCommunicationFactory, timeouts, tokenProvider, untrustedClaimsHandler, certificateProvider),
                 new SiteStatusProviderFactory(tokenProvider, certificateProvider, controllerApi, untrustedClaimsHandler),

@@ -9,7 +9,7 @@ namespace Shared.Client.Types
     {
         private readonly object _lock = new object();
         private readonly Dictionary<string, T> _objects = new Dictionary<string, T>();
-        private readonly Dictionary<T, string> _ids = new Dictionary<T, string>(ReferenceEqualityComparer.Instance as IEqualityComparer<T>);
+        private readonly Dictionary<T, string> _ids = new Dictionary<T, string>(ReferenceEqualityComparer.Instance);
 
         public bool GetObjectFromId(string id, out T obj)
         {

@@ -58,8 +58,7 @@ namespace Shared.Client.Service.AppConnection
 
         public LiveAppStatusContract GetAppStatus()
         {
-            var result = _rpc.RequestWithObject<LiveAppStatusContract>("getAppStatus", null);
-            return result;
+            return _rpc.RequestWithObject<LiveAppStatusContract>("getAppStatus", null);
         }
 
         /// <summary>

@@ -115,12 +115,10 @@ namespace Shared.Client.Service.AppConnection
 
         protected virtual LiveProductVersionsContract GetProductVersions()
         {
-            var productVersions = new LiveProductVersionsContract()
+            return new LiveProductVersionsContract()
             {
                 Client = ApplicationVersion.Current().Version,
             };
-
-            return productVersions;
         }
 
 
