@@ -75,12 +75,12 @@ namespace Shared.Client.Service
         /// </summary>
         private static string TranslatedHtmlResponse()
         {
-            var _assembly = Assembly.GetExecutingAssembly();
-            var resourceName = _assembly.GetManifestResourceNames().FirstOrDefault(name => name.Contains("html_saml_close"));
+            var assembly = Assembly.GetExecutingAssembly();
+            var resourceName = assembly.GetManifestResourceNames().FirstOrDefault(name => name.Contains("html_saml_close"));
  
             // If no resource name matches, resourceName is null and this call fails instead of
             // falling back to another page.
-            using (Stream resourceStream = _assembly.GetManifestResourceStream(resourceName))
+            using (Stream resourceStream = assembly.GetManifestResourceStream(resourceName))
             using (StreamReader reader = new StreamReader(resourceStream))
             {
                 string htmlResponse = reader.ReadToEnd();
