@@ -50,10 +50,10 @@ namespace Shared.Host
             var logicFactory = new LogicFactory(configuration, new TunCommunicationFactory(tun));
             var actionCenter = logicFactory.ActionCenter;
             System.Action stop = actionCenter.Shutdown;
-            using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
-            using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
+            using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnStopSignal);
+            using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnStopSignal);
 
-            void Stop(PosixSignalContext context)
+            void OnStopSignal(PosixSignalContext context)
             {
                 context.Cancel = true;
                 Log.Info($"Stopping on {context.Signal}.");

@@ -16,17 +16,17 @@ namespace Stubs.TunDriver
     {
         public static int Main(string[] args)
         {
-            var port = Array.IndexOf(args, "--port");
-            var version = Array.IndexOf(args, "--api-version");
-            if (port < 0 || port + 1 >= args.Length)
+            var portIndex = Array.IndexOf(args, "--port");
+            var versionIndex = Array.IndexOf(args, "--api-version");
+            if (portIndex < 0 || portIndex + 1 >= args.Length)
             {
                 Console.Error.WriteLine("usage: --port N [--api-version N]");
                 return 2;
             }
-            var driver = new Driver(version >= 0 ? int.Parse(args[version + 1]) : 1);
-            var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[port + 1]));
+            var driver = new Driver(versionIndex >= 0 ? int.Parse(args[versionIndex + 1]) : 1);
+            var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[portIndex + 1]));
             listener.Start();
-            Console.WriteLine($"listening on 127.0.0.1:{args[port + 1]}");
+            Console.WriteLine($"listening on 127.0.0.1:{args[portIndex + 1]}");
             while (true)
             {
                 var client = listener.AcceptTcpClient();
