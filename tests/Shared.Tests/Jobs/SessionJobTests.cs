@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Text;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -149,8 +150,8 @@ namespace Shared.Tests.Jobs
             ui.WaitForTask("controllerUrl");
             var fingerprint = Client.Logic.Components.Login.Handler.TrustCertificateLoginHandler.RetrieveCertificateInfo(
                 File.ReadAllText(Path.Combine(_controller.Dir, "ca.pem")), Client.Logic.Components.Login.Handler.CertificateInfoType.FingerprintSha256);
-            var config = Convert.ToBase64String(Encoding.UTF8.GetBytes(new JObject { ["caFingerprint"] = fingerprint, ["identityProvider"] = "local" }.ToString()));
-            ui.Call("setEncodedMimeUrl", new[] { _controller.Url + "/" + config.TrimEnd('=').Replace('+', '-').Replace('/', '_') });
+            var config = Base64Url.EncodeToString(Encoding.UTF8.GetBytes(new JObject { ["caFingerprint"] = fingerprint, ["identityProvider"] = "local" }.ToString()));
+            ui.Call("setEncodedMimeUrl", new[] { _controller.Url + "/" + config });
             ui.Answer(ui.WaitForTask("credentials"), new { username = "alice", password = "alice-pass", rememberMe = true });
             if (wait)
             {
