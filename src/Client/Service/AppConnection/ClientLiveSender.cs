@@ -32,8 +32,8 @@ namespace Shared.Client.Service.AppConnection
 
 
         /// <summary>
-        /// Several of these names ("setControllerUrl", "login", "getAppStatus", "exit") do not
-        /// appear as methods on LiveRpc in this service.
+        /// Some of these names ("setControllerUrl", "login", "getAppStatus", "exit") are not
+        /// methods of LiveRpc; the service link's HeadlessRpc serves them.
         /// </summary>
         public void SetControllerUrl(string controllerUrl)
         {

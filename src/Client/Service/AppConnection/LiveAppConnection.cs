@@ -19,8 +19,8 @@ namespace Shared.Client.Service.AppConnection
 
         public LiveAppConnection(SimpleSyncRpc rpc, ITextMessageCommunication communication, bool isMainConnection) : base(rpc, communication, isMainConnection)
         {
-            // A copy of the flag is also passed to the base connection, which presumably uses it
-            // to restrict main-only calls.
+            // A copy of the flag is also passed to the base connection, which uses it to refuse
+            // main-only calls.
             IsMainConnection = isMainConnection;
             
         }

@@ -137,8 +137,7 @@ namespace Shared.Client.Service.AppConnection
 
         private LiveUiContract CreateLiveUiContract()
         {
-            // The services are cast to object, presumably so the contract's list type can hold
-            // them.
+            // The services are cast to object because the contract's list holds objects.
             var services = Consumer.Services.Select(service => new LiveServiceContract
             {
                 Name = service.Name,
