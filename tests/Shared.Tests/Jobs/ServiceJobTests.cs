@@ -11,8 +11,8 @@ using Xunit;
 namespace Shared.Tests.Jobs
 {
     /// <summary>
-    /// Service and headless modes: the start program in service mode configured over its service link with
-    /// the configurator example's classes, then in headless mode on the same data folder.
+    /// Service and headless modes: the start program in service mode configured over its service
+    /// link with the configurator example's classes, then in headless mode on the same data folder.
     /// </summary>
     public class ServiceJobTests : IClassFixture<StandInController>
     {

@@ -14,8 +14,9 @@ using Xunit;
 namespace Shared.Tests.Jobs
 {
     /// <summary>
-    /// The signed-in session, sign-out, the client update offer and device claims as a UI sees them: the start program signed in to a controller
-    /// stand-in of this class whose data file each test sets.
+    /// The signed-in session, sign-out, the client update offer and device claims as a UI sees
+    /// them: the start program signed in to a controller stand-in of this class whose data file
+    /// each test sets.
     /// </summary>
     public class SessionJobTests : IClassFixture<StandInController>
     {

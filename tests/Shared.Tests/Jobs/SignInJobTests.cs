@@ -12,9 +12,10 @@ using Xunit;
 namespace Shared.Tests.Jobs
 {
     /// <summary>
-    /// SAML sign-in and renewal and the on-boarding second factor as a UI does them, the test acting as the browser for SAML. Own controller
-    /// instance: on-boarding state lives in it. Tests using the fixed SAML port 29001 belong to
-    /// the collection "SAML port" so they never run at the same time.
+    /// SAML sign-in and renewal and the on-boarding second factor as a UI does them, the test
+    /// acting as the browser for SAML. Own controller instance: on-boarding state lives in it.
+    /// Tests using the fixed SAML port 29001 belong to the collection "SAML port" so they never run
+    /// at the same time.
     /// </summary>
     [Collection("SAML port")]
     public class SignInJobTests : IClassFixture<StandInController>

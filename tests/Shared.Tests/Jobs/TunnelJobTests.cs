@@ -10,8 +10,8 @@ using Xunit;
 namespace Shared.Tests.Jobs
 {
     /// <summary>
-    /// Sites connecting and remedies asked by gateways as a UI sees them: the start program with the tunnel-driver stand-in, a
-    /// gateway stand-in per site and its own controller stand-in.
+    /// Sites connecting and remedies asked by gateways as a UI sees them: the start program with
+    /// the tunnel-driver stand-in, a gateway stand-in per site and its own controller stand-in.
     /// </summary>
     public sealed class TunnelJobTests : IDisposable
     {

@@ -7,8 +7,8 @@ using Xunit;
 namespace Shared.Tests.Jobs
 {
     /// <summary>
-    /// Start, first-run approval, address, trust, provider and password sign-in and the UI calls as a UI does them: the start program in app mode, the controller stand-in,
-    /// a websocket client.
+    /// Start, first-run approval, address, trust, provider and password sign-in and the UI calls as
+    /// a UI does them: the start program in app mode, the controller stand-in, a websocket client.
     /// </summary>
     public class UiJobTests : IClassFixture<StandInController>
     {
